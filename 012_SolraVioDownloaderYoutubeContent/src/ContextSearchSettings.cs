@@ -1,0 +1,7 @@
+namespace SolraVio.Downloader.YoutubeContentSearcher
+{
+	public class ContextSearchSettings
+	{
+		public bool UseOnlyPlayableYoutubeEntriesProvider { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace SolraVio.PlaylistSync.SyncLogic.Actions
+{
+    /// <summary>
+    /// Builds an action from a name string.
+    /// </summary>
+    public interface IActionFactory
+    {
+        IAction Create(string name);
+    }
+}
