@@ -154,6 +154,7 @@ namespace SolraVio.Clock
                 }
                 Instance._threadToInitialize = null;
             }
+            Instance = null;
         }
 
         public DeltaClockDateTime GetCurrentDateTime()
