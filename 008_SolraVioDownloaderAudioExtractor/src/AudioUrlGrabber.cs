@@ -1,6 +1,5 @@
 using Toolbox.DecipherExtractor;
 using SolraVio.Miscellaneous.Tools;
-using SolraVio.Miscellaneous.Win;
 using System;
 using System.Collections.Generic;
 using System.Linq;

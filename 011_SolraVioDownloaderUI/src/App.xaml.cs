@@ -5,7 +5,6 @@ using System.Net;
 using System.Reflection;
 using System.Windows;
 using Common;
-using Common.GoogleAnalytics;
 using Common.Statistics;
 using FlawlessCode;
 using SolraVio.Downloader.InfoSearch.Domains.Artists;
@@ -32,7 +31,6 @@ using NLog;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Aac;
 using Common.Advertising;
-using SolraVio.Downloader.SCollector.GoogleAnalytics.Downloads;
 
 namespace SolraVio.Downloader.UI
 {

@@ -1,5 +1,5 @@
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 using System;
 using System.Data.SQLite;
 

@@ -121,6 +121,9 @@ namespace SolraVio.PlaylistParser
                     // Check if line is valide path.
                     if (!IsPathValid(s))
                     {
+                        artist = null;
+                        title = null;
+                        duration = 0;
                         continue;
                     }
 
@@ -144,7 +147,7 @@ namespace SolraVio.PlaylistParser
                     }
 
                     // Metadata is reset after every path line, accepted or not, so an EXTINF
-                    // applies only to the very next valid path.
+                    // applies only to the path line right after it, even a rejected one.
                     artist = null;
                     title = null;
                     duration = 0;

@@ -23,7 +23,7 @@ namespace WebServices
         /// </summary>
         public static Catalog Load()
         {
-            var file = Path.Combine(Path.GetDirectoryName(typeof(Catalog).Assembly.Location), "catalog.json");
+            var file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Catalog).Assembly.CodeBase).LocalPath), "catalog.json");
             var catalog = JsonConvert.DeserializeObject<Catalog>(File.ReadAllText(file));
             foreach (var album in catalog.Albums)
             {

@@ -78,8 +78,8 @@ namespace SolraVio.Downloader.Logic.History
                             break;
 
                         // These states end tracking without writing history.
-                        case ContentDownloaderState.Stopped:
-                        case ContentDownloaderState.Faulted:
+                        case ContentDownloaderState.Canceled:
+                        case ContentDownloaderState.FinishedWithError:
                             download.Downloader.PropertyChanged -= OnDownloaderStateChanged;
                             lock (_subscribingDownloadsLock)
                             {

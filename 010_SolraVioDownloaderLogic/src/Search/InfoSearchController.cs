@@ -166,6 +166,30 @@ namespace SolraVio.Downloader.Logic.Search
 		    }
 	    }
 
+		/// <summary>
+		/// Removes a request that is still waiting in the queue and notifies it as dequeued; a
+		/// request already taken by a searcher is left alone.
+		/// </summary>
+		public void Dequeue(SearchRequest request)
+		{
+			if (request == null)
+			{
+				throw new ArgumentNullException("request");
+			}
+
+			lock (_thisLock)
+			{
+				if (!_requestsQueue.Remove(request))
+				{
+					return;
+				}
+
+				request.Dequeue();
+			}
+
+			request.NotifyOnDequeued();
+		}
+
 	    public bool IsEnabled
 	    {
 		    get { return _isEnabled; }
@@ -356,7 +380,7 @@ namespace SolraVio.Downloader.Logic.Search
 
 						_generalSearchRequest = context.Request as GeneralSearchRequest;
 						context.IsRelevant = false;
-						context.Result = context.Searcher.Initialize(_generalSearchRequest.Query, SearchType.BySongName);
+						context.Result = context.Searcher.Initialize(_generalSearchRequest.Query, SearchType.TopArtistTracks);
 						break;
 					case "TopArtistTracksContinueSearchRequest":
 						if (_generalSearchRequest == null)
@@ -378,7 +402,7 @@ namespace SolraVio.Downloader.Logic.Search
 
 						_continueSearchRequest = context.Request as ContinueSearchRequest;
 						context.IsRelevant = false;
-						context.Result = context.Searcher.Initialize(_generalSearchRequest.Query, SearchType.BySongName, _previousSearchResult);
+						context.Result = context.Searcher.Initialize(_generalSearchRequest.Query, SearchType.TopArtistTracks, _previousSearchResult);
 						break;
 					case "YoutubeUrlSearchRequest":
 						if (_generalSearchRequest != null)

@@ -17,7 +17,7 @@ using SolraVio.Downloader.UI.Views;
 using SolraVio.Downloader.UI.Settings;
 using SolraVio.Downloader.UI.Tools;
 using GAnalytics.Common;
-using GAnalytics;
+using GAnalytics.GAnalytics;
 using GAnalytics.Parameters;
 
 using Application = System.Windows.Application;

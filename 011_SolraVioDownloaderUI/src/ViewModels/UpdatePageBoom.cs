@@ -7,7 +7,7 @@ namespace SolraVio.Downloader.UI.ViewModels
 {
 	public class UpdatePageBoom : Common.Advertising.Pages.ViewModel.UpdatePageRealBase
 	{
-		public UpdatePageBoom(IUpdateStatisticsSender statisticsSender, Common.ApplicationSettings applicationSettings, GAnalytics.AnalyticsCollectorBase analyticsCollector)
+		public UpdatePageBoom(IUpdateStatisticsSender statisticsSender, Common.ApplicationSettings applicationSettings, GAnalytics.GAnalytics.AnalyticsCollectorBase analyticsCollector)
 			:base(statisticsSender, applicationSettings, analyticsCollector)
 		{
 		}

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SolraVio.Downloader.PluginCommons;
 using SolraVio.Miscellaneous.Tools;
-using SolraVio.Miscellaneous.Tools.WebHelper;
+using static SolraVio.Miscellaneous.Tools.WebHelper;
 
 namespace SolraVio.Downloader.Logic.Search.Apple
 {

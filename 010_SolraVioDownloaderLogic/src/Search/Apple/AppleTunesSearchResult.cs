@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Threading;
 using SolraVio.Downloader.PluginCommons;
-using SolraVio.Miscellaneous.Tools.WebHelper;
+using static SolraVio.Miscellaneous.Tools.WebHelper;
 
 namespace SolraVio.Downloader.Logic.Search.Apple
 {

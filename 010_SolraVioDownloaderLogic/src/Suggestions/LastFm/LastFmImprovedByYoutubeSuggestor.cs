@@ -5,8 +5,8 @@ using System.Threading;
 using SolraVio.Downloader.Logic.Suggestions.Base;
 using SolraVio.Downloader.Logic.Threading;
 using SolraVio.Downloader.PluginCommons;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 
 namespace SolraVio.Downloader.Logic.Suggestions.LastFm {
     /// <summary>

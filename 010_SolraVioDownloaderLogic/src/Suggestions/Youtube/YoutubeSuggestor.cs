@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using SolraVio.Downloader.Logic.Suggestions.Base;
 using SolraVio.Downloader.Logic.Threading;
-using SolraVio.Miscellaneous.Tools.WebHelper;
+using static SolraVio.Miscellaneous.Tools.WebHelper;
 using SharpJSON;
 
 namespace SolraVio.Downloader.Logic.Suggestions.Youtube

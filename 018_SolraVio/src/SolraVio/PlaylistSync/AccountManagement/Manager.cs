@@ -413,7 +413,7 @@ namespace SolraVio.PlaylistSync.AccountManagement
 		/// <exception cref="SyncServiceOperationFailedException"></exception>
 		private void CheckResponse(ResponseCodeType responseCode, bool unlockIfFail = false)
 		{
-			if (responseCode != ResponseCodeType.Success)
+			if (responseCode != ResponseCodeType.Ok)
 			{
 				// If Unlock itself fails, its own exception is thrown instead, and the session is
 				// not cleared even for TokenIsInvalid.

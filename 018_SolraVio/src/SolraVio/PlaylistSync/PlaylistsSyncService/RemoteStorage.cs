@@ -322,7 +322,7 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
 
         private void CheckResponse(SyncPlaylistMySql.WCFService.Entities.ResponseMessage response)
         {
-            if (response.Code == SyncPlaylistMySql.WCFService.Entities.ResponseCodeType.Success)
+            if (response.Code == SyncPlaylistMySql.WCFService.Entities.ResponseCodeType.Ok)
             {
                 return;
             }
