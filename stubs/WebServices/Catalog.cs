@@ -17,6 +17,8 @@ namespace WebServices
         public List<CatalogAlbum> Albums = new List<CatalogAlbum>();
         public List<CatalogGenre> Genres = new List<CatalogGenre>();
         public List<CatalogVideo> Videos = new List<CatalogVideo>();
+        /// <summary>The Last.fm API keys the key configuration hands out.</summary>
+        public List<string> LastFmKeys = new List<string>();
 
         /// <summary>
         /// Loads catalog.json from the folder of this assembly.

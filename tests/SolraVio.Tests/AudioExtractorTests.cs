@@ -125,7 +125,7 @@ namespace SolraVio.Tests
             var issues = new List<Tuple<Uri, YoutubeIssueTypes>>();
             var parser = new YoutubeDirectLinkParser();
             parser.ParsingIssueOccured += (uri, type) => issues.Add(Tuple.Create(uri, type));
-            WebServer.Shared.ToString();
+            _ = WebServer.Shared;
 
             Assert.Null(parser.GetContentDirectLink("NoSuchVideo"));
             Assert.Equal(YoutubeIssueTypes.StreamMapNotFound, issues.Single().Item2);

@@ -25,11 +25,17 @@ namespace SolraVio.Downloader.AudioExtractor.Youtube
 
         #region Constructors
 
+        /// <summary>
+        /// A parser with the default request settings.
+        /// </summary>
         public YoutubeDirectLinkParser()
             : this(null)
         {
         }
 
+        /// <summary>
+        /// A parser that reads the page with the given request settings (null for defaults).
+        /// </summary>
         public YoutubeDirectLinkParser(WebContext webContext)
         {
             _webContext = webContext;
@@ -51,6 +57,9 @@ namespace SolraVio.Downloader.AudioExtractor.Youtube
             return GetContentDirectLink(videoId, out type);
         }
 
+        /// <summary>
+        /// The MP4 link, with type VideoAndAudio; Unknown when there is none.
+        /// </summary>
         public string GetContentDirectLink(string videoId, out DirectLinkContentType type)
         {
             type = DirectLinkContentType.Unknown;
