@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using SolraVio.Downloader.AudioExtractor;
 using SolraVio.Downloader.AudioExtractor.Youtube;
 using SolraVio.Miscellaneous.Tools;
-using SolraVio.Miscellaneous.Tools.WebHelper;
+using static SolraVio.Miscellaneous.Tools.WebHelper;
 
 namespace SolraVio.Downloader.YoutubeContentSearcher
 {

@@ -9,8 +9,8 @@ using SolraVio.Downloader.InfoSearch.Models;
 using SolraVio.Downloader.PluginCommons;
 using SolraVio.Downloader.YoutubeContentSearcher.Entries;
 using SharpJSON;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 
 namespace SolraVio.Downloader.YoutubeContentSearcher
 {

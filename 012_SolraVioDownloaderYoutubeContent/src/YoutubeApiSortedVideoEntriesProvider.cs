@@ -7,8 +7,8 @@ using SolraVio.Downloader.YoutubeContentSearcher.Entries;
 using SolraVio.Downloader.YoutubeContentSearcher.Tools;
 using SolraVio.Downloader.YoutubeContentSearcher.YoutubeSorted;
 using SolraVio.Downloader.YoutubeContentSearcher.YoutubeVideoPage;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetricsApi = SimMetrics.Net.API;
+using SimMetricsMetricUtilities = SimMetrics.Net.Metric;
 
 namespace SolraVio.Downloader.YoutubeContentSearcher
 {

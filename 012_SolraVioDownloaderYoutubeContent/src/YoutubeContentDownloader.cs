@@ -43,7 +43,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 
 		public YoutubeContentDownloader(Download downloadInfo, YoutubeContentDownloadContext downloadContext)
 		{
-			State = ContentDownloaderState.Pending;
+			State = ContentDownloaderState.Initial;
 			_downloadInfo = downloadInfo;
 			_downloadContext = downloadContext;
 
@@ -169,7 +169,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 
 		public void Stop()
 		{
-			// Cancellation is cooperative. State becomes Cancelled only when the task catches
+			// Cancellation is cooperative. State becomes Canceled only when the task catches
 			// OperationCanceledException.
 			_downloadContext.DownloadProcessingContext.Cancel();
 		}
@@ -183,7 +183,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 		public void Resume()
 		{
 			_downloadContext.DownloadProcessingContext.Resume();
-			State = ContentDownloaderState.Transfering;
+			State = ContentDownloaderState.Working;
 		}
 
 		public event GenericEventHandler<IContentDownloader> Finished;
@@ -197,7 +197,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 			_contentInfo = _downloadInfo.Info as YoutubeContentInfo;
 			_selectorTask = new Task(() =>
 			{
-				State = ContentDownloaderState.Transfering;
+				State = ContentDownloaderState.Working;
 
 				try
 				{	        
@@ -245,28 +245,28 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 						_downloadInfo.TargetPath = wavPath;
 					}
 
-					State = ContentDownloaderState.Completed;
+					State = ContentDownloaderState.Finished;
 
 					if (Finished != null)
 					{
 						Finished(this);
-						State = ContentDownloaderState.Completed;
+						State = ContentDownloaderState.Finished;
 					}
 				}
 				catch (OperationCanceledException)
 				{
-					// Finished is raised before State becomes Cancelled, so handlers still see the
+					// Finished is raised before State becomes Canceled, so handlers still see the
 					// earlier state.
 					if (Finished != null)
 					{
 						Finished(this);
 					}
 
-					State = ContentDownloaderState.Cancelled;
+					State = ContentDownloaderState.Canceled;
 				}
 				catch (Exception ex)
 				{
-					State = ContentDownloaderState.Error;
+					State = ContentDownloaderState.FinishedWithError;
 
 					if (ErrorOccured != null)
 					{

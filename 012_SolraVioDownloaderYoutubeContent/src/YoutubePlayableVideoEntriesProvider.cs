@@ -3,8 +3,8 @@ using SolraVio.Downloader.PluginCommons;
 using SolraVio.Downloader.YoutubeContentSearcher.Entries;
 using SolraVio.Downloader.YoutubeContentSearcher.Tools;
 using SolraVio.Downloader.YoutubeContentSearcher.YoutubeVideoPage;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 
 namespace SolraVio.Downloader.YoutubeContentSearcher
 {

@@ -17,6 +17,21 @@ namespace WebServices
         public List<CatalogAlbum> Albums = new List<CatalogAlbum>();
         public List<CatalogGenre> Genres = new List<CatalogGenre>();
         public List<CatalogVideo> Videos = new List<CatalogVideo>();
+
+        /// <summary>
+        /// The maker's product settings, as its settings file serves them.
+        /// </summary>
+        public Dictionary<string, string> ProductSettings = new Dictionary<string, string>();
+
+        /// <summary>
+        /// The newest version of each of the maker's applications, by application name.
+        /// </summary>
+        public Dictionary<string, string> Updates = new Dictionary<string, string>();
+
+        /// <summary>
+        /// The country the geo-IP service finds for this machine's address.
+        /// </summary>
+        public string Country;
         /// <summary>The Last.fm API keys the key configuration hands out.</summary>
         public List<string> LastFmKeys = new List<string>();
 

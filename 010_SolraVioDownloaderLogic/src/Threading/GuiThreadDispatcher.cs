@@ -113,7 +113,7 @@ namespace SolraVio.Downloader.Logic.Threading
 
         protected override void DoRequestGuiThreadAction(Action action)
         {
-            _mainDispathcer.BeginInvoke(action);
+            _mainDispathcer.BeginInvoke(DispatcherPriority.Normal, action);
         }
     }
 }

@@ -1,9 +1,8 @@
 using SolraVio.Downloader.Logic.Search;
-using SolraVio.Downloader.Logic.Search.YandexMusic.ResultParsers;
 using SolraVio.Downloader.YoutubeContentSearcher.Tools;
 using SolraVio.Miscellaneous.Tools;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 using System;
 using System.Threading;
 

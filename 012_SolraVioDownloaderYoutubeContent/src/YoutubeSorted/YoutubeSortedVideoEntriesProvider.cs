@@ -8,8 +8,8 @@ using SolraVio.Downloader.PluginCommons;
 using SolraVio.Downloader.YoutubeContentSearcher.Entries;
 using SolraVio.Downloader.YoutubeContentSearcher.Tools;
 using SolraVio.Downloader.YoutubeContentSearcher.YoutubeVideoPage;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetricsApi = SimMetrics.Net.API;
+using SimMetricsMetricUtilities = SimMetrics.Net.Metric;
 
 namespace SolraVio.Downloader.YoutubeContentSearcher.YoutubeSorted
 {

@@ -2,6 +2,7 @@
 // started on a stream receives the data pulled from it with BASS_ChannelGetData, as 16-bit PCM
 // after a WAV header, as BASS's encoding add-on hands it to an encoder.
 using System;
+using System.ComponentModel;
 using System.IO;
 using Un4seen.Bass.AddOn.Enc;
 
@@ -51,6 +52,14 @@ namespace Un4seen.Bass.Misc
         /// </summary>
         public string OutputFile { get; set; }
 
+        /// <summary>
+        /// The bytes of PCM data written so far.
+        /// </summary>
+        protected long DataLength
+        {
+            get { return _dataLength; }
+        }
+
         #endregion
 
         #region Methods
@@ -73,7 +82,14 @@ namespace Un4seen.Bass.Misc
             _channel = channel;
             _dataLength = 0;
             _failed = false;
-            _target = OpenTarget();
+            try
+            {
+                _target = OpenTarget();
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Win32Exception)
+            {
+                return false;
+            }
             WriteWaveHeader(_target, UnknownLength);
             channel.Encoder = this;
             return true;
@@ -190,14 +206,6 @@ namespace Un4seen.Bass.Misc
             writer.Write(new[] { (byte)'d', (byte)'a', (byte)'t', (byte)'a' });
             writer.Write(dataLength);
             writer.Flush();
-        }
-
-        /// <summary>
-        /// The bytes of PCM data written so far.
-        /// </summary>
-        protected long DataLength
-        {
-            get { return _dataLength; }
         }
 
         /// <summary>

@@ -41,6 +41,7 @@ namespace SolraVio.Downloader.ContentSearch
 
                 // The search runs on a thread-pool task, and the busy flag is set inside that
                 // task, so this check only sees searches that have already begun running.
+                contentInfos = new List<IContentInfo>();
                 Task.Factory.StartNew(StartInternal, track);
             }
         }
@@ -120,6 +121,10 @@ namespace SolraVio.Downloader.ContentSearch
             {
                 // The work runs on a background task, so failures are reported through the
                 // ErrorOccured event instead of reaching the caller of Start.
+                lock (_thisLock)
+                {
+                    _isSearching = false;
+                }
                 NotifyOnError(ex, track);
             }
         }

@@ -143,6 +143,8 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
             // Runs only after the service reports success; it throws if the track already belongs
             // to a playlist, even though the remote insert has already happened.
             track.Playlist = this;
+            // Count reads TrackCount, so it follows the change for the next insert position.
+            _targetPlaylist.TrackCount++;
 
             if (IsCacheEnabled)
             {
@@ -180,6 +182,7 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
             CheckResponse(response);
 
             track.Playlist = null;
+            _targetPlaylist.TrackCount--;
             if (IsCacheEnabled)
             {
                 _cachedItems.Remove(track);
@@ -216,6 +219,7 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
             CheckIsServiceAvailable();
             SyncPlaylistMySql.WCFService.Entities.ResponseMessage response = ServiceProvider.Service.DeleteTrack(ServiceProvider.Token, id.ToString());
             CheckResponse(response);
+            _targetPlaylist.TrackCount--;
 
             if (IsCacheEnabled)
             {

@@ -81,6 +81,9 @@ namespace SolraVio.PlaylistSync.SyncLogic
             _remotePlaylistSyncService = remotePlaylistSyncService;
             LocalStorage = localStorage;
             RemoteStorage = remotePlaylistSyncService.RemotePlaylistStorage;
+            // Ids pair local and remote copies, the storages too: playlist-level actions name the
+            // local storage as their container and must find the remote one under that id.
+            LocalStorage.Id = RemoteStorage.Id;
             // This same log instance is handed to the storage controller, and the idle check reads
             // it from there.
             _actionLog = new ActionLog(null);

@@ -91,7 +91,7 @@ namespace SolraVio.PlaylistSync.SyncLogic.PlaylistActions
             else if (deleteListAction != null && baseAction is IPropertyChangeAction)
             {
                 IPropertyChangeAction baseAct = baseAction as IPropertyChangeAction;
-                if (deleteListAction.TimeStamp < baseAct.TimeStamp)
+                if (deleteListAction.ElementId == baseAct.ElementId && deleteListAction.TimeStamp < baseAct.TimeStamp)
                 {
                     return ActionMergeResult.NeedIgnoreTarget;
                 }
@@ -131,9 +131,9 @@ namespace SolraVio.PlaylistSync.SyncLogic.PlaylistActions
             else if (deleteListAction != null && targetAction is IPropertyChangeAction)
             {
                 IPropertyChangeAction targetPropertyAction = targetAction as IPropertyChangeAction;
-                // A property change made after the delete removes the delete. A change made at the
-                // same time or earlier gives no conflict.
-                if (targetPropertyAction.TimeStamp > deleteListAction.TimeStamp)
+                // A property change of the deleted element made after the delete removes the delete.
+                // A change made at the same time or earlier gives no conflict.
+                if (targetPropertyAction.ElementId == deleteListAction.ElementId && targetPropertyAction.TimeStamp > deleteListAction.TimeStamp)
                 {
                     return ActionMergeResult.NeedRemoveBase;
                 }
