@@ -37,35 +37,46 @@ namespace SolraVio.Tests
         }
 
         [Fact]
-        public void DeltaClockFallsBackAndRestarts()
+        public void DeltaClockFallsBackAndRestartsWithStoredDelta()
         {
             var keyName = @"Software\SolraVioTests\Clock" + Guid.NewGuid().ToString("N");
             var key = Registry.CurrentUser.CreateSubKey(keyName);
             try
             {
-                DeltaClock.Start(key, 20000);
-                var first = DeltaClock.Instance;
-                for (int i = 0; i < 300 && !first.IsInitializationCompleted; i++)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.True(first.IsInitializationCompleted);
+                var first = StartAndWait(key);
                 var now = first.GetCurrentDateTime();
-                Assert.NotEqual(DeltaClockType.NtpExact, now.Type);
+                Assert.True(now.Type == DeltaClockType.NotSyncedBad || now.Type == DeltaClockType.NotSyncedExact);
                 Assert.InRange((DateTime.UtcNow - now.DateTime).TotalSeconds, -2, 2);
-                Assert.NotNull(key.OpenSubKey("DeltaClock"));
                 DeltaClock.Stop();
                 Assert.Null(DeltaClock.Instance);
 
-                DeltaClock.Start(key, 20000);
-                Assert.NotSame(first, DeltaClock.Instance);
-                DeltaClock.Stop();
+                // A delta stored by an earlier synchronization is applied on the next start.
+                var stored = key.OpenSubKey("DeltaClock", true);
+                stored.SetValue("LastSynchronizationClock", DateTime.UtcNow.AddDays(-1).Ticks, RegistryValueKind.QWord);
+                stored.SetValue("DeltaClock", TimeSpan.FromHours(1).Ticks, RegistryValueKind.QWord);
+                var second = StartAndWait(key);
+                Assert.NotSame(first, second);
+                now = second.GetCurrentDateTime();
+                Assert.True(now.Type == DeltaClockType.LocalBad || now.Type == DeltaClockType.LocalExact);
+                Assert.InRange((now.DateTime - DateTime.UtcNow).TotalMinutes, 59, 61);
             }
             finally
             {
                 DeltaClock.Stop();
                 Registry.CurrentUser.DeleteSubKeyTree(keyName);
             }
+        }
+
+        private static DeltaClock StartAndWait(RegistryKey key)
+        {
+            DeltaClock.Start(key, 20000);
+            var clock = DeltaClock.Instance;
+            for (int i = 0; i < 300 && !clock.IsInitializationCompleted; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(clock.IsInitializationCompleted);
+            return clock;
         }
     }
 }

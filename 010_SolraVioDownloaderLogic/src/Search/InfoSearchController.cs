@@ -381,6 +381,8 @@ namespace SolraVio.Downloader.Logic.Search
 						_generalSearchRequest = context.Request as GeneralSearchRequest;
 						context.IsRelevant = false;
 						context.Result = context.Searcher.Initialize(_generalSearchRequest.Query, SearchType.TopArtistTracks);
+
+						_previousSearchResult = context.Result;
 						break;
 					case "TopArtistTracksContinueSearchRequest":
 						if (_generalSearchRequest == null)

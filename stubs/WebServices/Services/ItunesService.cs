@@ -1,6 +1,6 @@
-// Part of the stand-in for the remote HTTP services: the iTunes Search API
-// (itunes.apple.com/search?term=...&entity=song, paged by limit and offset): the catalog songs
-// whose artist, album and title hold every word of the term, in iTunes' result format.
+// Part of the stand-in for the remote HTTP services: the iTunes Search API (songs of the catalog
+// whose artist, album and title hold every word of the term, paged by limit and offset) and the
+// song previews it links to: an M4A clip of the audio of the song's video, made with ffmpeg.
 using System;
 using System.Linq;
 using System.Net;
@@ -9,75 +9,97 @@ using Newtonsoft.Json.Linq;
 namespace WebServices
 {
     /// <summary>
-    /// The iTunes search of the stand-in.
+    /// The search /search?term=T&amp;entity=song&amp;limit=N&amp;offset=M of the stand-in and its
+    /// previews /itunes-assets/AudioPreview/ID.plus.aac.p.m4a.
     /// </summary>
     public class ItunesService : IService
     {
+        #region Constants
+
+        /// <summary>
+        /// The host of the previews.
+        /// </summary>
+        public const string PreviewHost = "audio-ssl.itunes.apple.com";
+
+        private const string PreviewPath = "/itunes-assets/AudioPreview/";
+
+        private const string PreviewSuffix = ".plus.aac.p.m4a";
+
+        #endregion
+
         #region Properties
 
         public string[] Hosts
         {
-            get { return new[] { "itunes.apple.com" }; }
+            get { return new[] { "itunes.apple.com", PreviewHost }; }
         }
 
         #endregion
 
         #region Methods
 
+        /// <summary>
+        /// Answers a search or a preview.
+        /// </summary>
         public bool Handle(WebServer server, HttpListenerContext context, string host, string path)
         {
+            if (host == PreviewHost)
+            {
+                return path.StartsWith(PreviewPath) && path.EndsWith(PreviewSuffix) && ServePreview(server, context,
+                    path.Substring(PreviewPath.Length, path.Length - PreviewPath.Length - PreviewSuffix.Length));
+            }
             if (path != "/search")
             {
                 return false;
             }
-            var catalog = server.Catalog;
             var query = WebServer.Query(context);
             int limit, offset;
-            limit = int.TryParse(query["limit"], out limit) ? Math.Min(limit, 200) : 50;
-            offset = int.TryParse(query["offset"], out offset) ? offset : 0;
-            var country = (query["country"] ?? "us").ToUpperInvariant();
-            var songs = catalog.Tracks.Where(t => Catalog.Matches(t.Album.Artist + " " + t.Album.Title + " " + t.Title, query["term"] ?? ""))
+            if (!int.TryParse(query["limit"], out limit))
+            {
+                limit = 50;
+            }
+            int.TryParse(query["offset"], out offset);
+            var songs = server.Catalog.Tracks
+                .Where(t => Catalog.Matches(t.Album.Artist + " " + t.Album.Title + " " + t.Title, query["term"]))
                 .Skip(offset).Take(limit)
-                .Select(t => Song(catalog, t, country == "US" ? "USA" : country))
-                .ToList();
-            var answer = new JObject { { "resultCount", songs.Count }, { "results", new JArray(songs) } };
-            WebServer.WriteText(context, answer.ToString(Newtonsoft.Json.Formatting.None), "text/javascript; charset=utf-8");
+                .Select(t => Song(server, t)).ToList();
+            var answer = new JObject(new JProperty("resultCount", songs.Count), new JProperty("results", new JArray(songs)));
+            WebServer.WriteText(context, answer.ToString(), "text/javascript; charset=utf-8");
             return true;
         }
 
-        /// <summary>
-        /// The result entry of a song.
-        /// </summary>
-        public static JObject Song(Catalog catalog, CatalogTrack track, string country)
+        private static JObject Song(WebServer server, CatalogTrack track)
         {
-            var album = track.Album;
-            var artist = catalog.FindArtist(album.Artist);
-            var artistId = 900000 + catalog.Artists.IndexOf(artist);
-            var collectionId = 910000 + catalog.Albums.IndexOf(album);
-            var trackId = collectionId * 100 + album.Tracks.IndexOf(track) + 1;
-            return new JObject
+            var song = new JObject(
+                new JProperty("wrapperType", "track"),
+                new JProperty("kind", "song"),
+                new JProperty("artistName", track.Album.Artist),
+                new JProperty("collectionName", track.Album.Title),
+                new JProperty("trackName", track.Title),
+                new JProperty("trackNumber", track.Album.Tracks.IndexOf(track) + 1),
+                new JProperty("trackTimeMillis", track.Duration * 1000),
+                new JProperty("releaseDate", track.Album.Year + "-01-01T08:00:00Z"));
+            var video = track.Video == null ? null : server.Catalog.FindVideo(track.Video);
+            if (video != null && video.HasMedia)
             {
-                { "wrapperType", "track" },
-                { "kind", "song" },
-                { "artistId", artistId },
-                { "collectionId", collectionId },
-                { "trackId", trackId },
-                { "artistName", album.Artist },
-                { "collectionName", album.Title },
-                { "trackName", track.Title },
-                { "collectionCensoredName", album.Title },
-                { "trackCensoredName", track.Title },
-                { "trackViewUrl", string.Format("https://music.apple.com/us/album/{0}?i={1}", collectionId, trackId) },
-                { "artworkUrl100", CoversService.ImageUrl(album.Mbid, "large") },
-                { "releaseDate", string.Format("{0}-01-01T08:00:00Z", album.Year) },
-                { "trackCount", album.Tracks.Count },
-                { "trackNumber", album.Tracks.IndexOf(track) + 1 },
-                { "trackTimeMillis", track.Duration * 1000 },
-                { "country", country },
-                { "currency", "USD" },
-                { "primaryGenreName", artist != null && artist.Tags.Count > 0 ? artist.Tags[0] : "Music" },
-                { "isStreamable", true }
-            };
+                song.Add("previewUrl", "https://" + PreviewHost + PreviewPath + video.Id + PreviewSuffix);
+            }
+            return song;
+        }
+
+        /// <summary>
+        /// Serves the preview of a song: its video's audio from the first second on.
+        /// </summary>
+        private static bool ServePreview(WebServer server, HttpListenerContext context, string id)
+        {
+            var video = server.Catalog.FindVideo(id);
+            if (video == null || !video.HasMedia)
+            {
+                return false;
+            }
+            var file = server.MakeMedia(video.Id + "-preview.m4a", "-ss 1 -i \"" + server.MediaFile(video) + "\" -vn -c:a aac -b:a 64k");
+            WebServer.WriteFile(context, file, "audio/x-m4a");
+            return true;
         }
 
         #endregion

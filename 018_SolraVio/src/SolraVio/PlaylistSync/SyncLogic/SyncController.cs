@@ -180,6 +180,7 @@ namespace SolraVio.PlaylistSync.SyncLogic
             {
                 if (!IsRunning)
                 {
+                    _isCancellation = false;
                     _storageController.IsEnabled = true;
                     var task = new ThreadStart(SyncTaskHandler);
                     _syncControllerThread = new Thread(task);
@@ -205,7 +206,9 @@ namespace SolraVio.PlaylistSync.SyncLogic
 
         private void SyncTaskHandler()
         {
-            while (!_isCancellation)
+            // The worker leaves only through the signalled wait, which marks it stopped, even when
+            // Stop comes during a pass.
+            while (true)
             {
                 // Returns 0 when Stop sets _cancelled, and WaitTimeout when the interval elapses
                 // with no signal.
