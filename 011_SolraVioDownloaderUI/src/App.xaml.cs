@@ -7,18 +7,13 @@ using System.Windows;
 using Common;
 using Common.Statistics;
 using FlawlessCode;
-using SolraVio.Downloader.InfoSearch.Domains.Artists;
-using SolraVio.Downloader.InfoSearch.Managers.Search.Iterators.Params.Resolvers.ArtistInfo.ContentSave.Models;
 using SolraVio.Downloader.InfoSearch.Models;
 using SolraVio.Downloader.Logic.Enums;
-using SolraVio.Downloader.Logic.Managers.Track;
 using SolraVio.Downloader.Logic.Models;
 using SolraVio.Downloader.Logic.Threading;
 using SolraVio.Downloader.PluginCommons;
 using SolraVio.Downloader.SCollector.GoogleAnalytics;
-using SolraVio.Downloader.UI.Contexts.ApplicationWide.Managers.Statistics.AppStatistics;
 using SolraVio.Downloader.UI.Contexts.Default;
-using SolraVio.Downloader.UI.Models;
 using SolraVio.Downloader.UI.Tools;
 using SolraVio.Downloader.UI.ViewModels;
 using SolraVio.Downloader.UI.Views;
@@ -31,6 +26,7 @@ using NLog;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Aac;
 using Common.Advertising;
+using Track = SolraVio.Downloader.InfoSearch.Models.Track;
 
 namespace SolraVio.Downloader.UI
 {
@@ -173,7 +169,7 @@ namespace SolraVio.Downloader.UI
 		private void OnExit(object sender, ExitEventArgs e)
 		{
 			// Search is stopped before the context it runs in is disposed.
-			Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.StopSearch);
+			Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.ApplicationClosing);
 
             _defaultApplicationContext?.Dispose();
 

@@ -171,5 +171,7 @@ namespace WebServices
         public int Views;
         /// <summary>False for a video whose media file is gone.</summary>
         public bool HasMedia = true;
+        /// <summary>The video's tags, which the GData feed also searches.</summary>
+        public List<string> Keywords = new List<string>();
     }
 }

@@ -5,7 +5,6 @@ using SolraVio.Downloader.Logic.Suggestions.Base;
 using SolraVio.Downloader.UI.Search;
 using SolraVio.Downloader.UI.Search.GenreInfo;
 using SolraVio.Downloader.UI.Sharing;
-using SolraVio.Downloader.UI.Suggestions;
 using SolraVio.Downloader.UI.Tools;
 using SolraVio.Downloader.Logic.Search.LastFm;
 

@@ -118,7 +118,7 @@ namespace SolraVio.Downloader.UI.Sharing
             // handlers calls Set.
             if (string.IsNullOrEmpty(this.videoId))
             {
-                var context = YoutubeContentSearchContext.CreateDefault();
+                var context = YoutubeContentSearchContext.CreateDefault(new ContextSearchSettings());
 
                 this.youtubeContentSearcher = new YoutubeContentSearcher(context);
                 // Handlers are attached before Start so that an early completion still reaches

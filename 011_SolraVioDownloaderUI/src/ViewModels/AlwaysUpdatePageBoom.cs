@@ -11,7 +11,7 @@ namespace SolraVio.Downloader.UI.ViewModels
 	{
 		private bool _isUpdated;
 
-		public AlwaysUpdatePageBoom(): base(new DummyUpdateStatisticsSender()) {
+		public AlwaysUpdatePageBoom(): base(new DummyUpdateStatisticsSender(), null, null) {
 
 		}
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
-using SolraVio.Downloader.Logic.Tracks;
 using SolraVio.Downloader.UI.Contexts;
 using SolraVio.Downloader.UI.Tools;
 using MyDownloader.Core;

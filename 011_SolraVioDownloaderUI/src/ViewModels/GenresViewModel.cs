@@ -6,7 +6,6 @@ using SolraVio.Downloader.Logic.Models;
 using SolraVio.Downloader.UI.Contexts;
 using SolraVio.Downloader.UI.Search.GenreInfo;
 using SolraVio.Downloader.UI.ViewModels.Abstract;
-using SolraVio.Downloader.UI.ViewModels.Tracks;
 using SolraVio.Downloader.UI.Tools;
 
 namespace SolraVio.Downloader.UI.ViewModels

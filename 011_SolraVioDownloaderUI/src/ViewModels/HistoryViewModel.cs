@@ -4,7 +4,6 @@ using System.Linq;
 using System.Timers;
 using System.Windows;
 using System.Windows.Input;
-using SolraVio.Downloader.Playback.ViewModels;
 using SolraVio.Downloader.SCollector.GoogleAnalytics;
 using SolraVio.Downloader.UI.Contexts;
 using SolraVio.Downloader.UI.Tools;

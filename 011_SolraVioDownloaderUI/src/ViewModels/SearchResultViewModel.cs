@@ -76,7 +76,7 @@ namespace SolraVio.Downloader.UI.ViewModels {
             _coverValidator.IsEnabled = true;
 
             // A global StopCoverValidation message switches the validator off for this result.
-            Mediator<ApplicationGlobalMessage>.Instance.Register(StopCoverValidation, ApplicationGlobalMessage.StopCoverValidation);
+            Mediator<ApplicationGlobalMessage>.Instance.Register(StopCoverValidation, ApplicationGlobalMessage.ApplicationClosing);
 
             // Becomes true only when albums arrive through the collection event in a non-history
             // search.

@@ -15,19 +15,14 @@ using SolraVio.Downloader.Logic.Models;
 using SolraVio.Downloader.Logic.Playback;
 using SolraVio.Downloader.Logic.Playback.Base;
 using SolraVio.Downloader.Logic.Search;
-using SolraVio.Downloader.Logic.Search.Base.InfoSearchSource;
 using SolraVio.Downloader.Logic.Search.Requests;
-using SolraVio.Downloader.Logic.Search.Requests.Arguments;
 using SolraVio.Downloader.Logic.Suggestions.Base;
 using SolraVio.Downloader.PluginCommons;
 using SolraVio.Downloader.SCollector.GoogleAnalytics;
-using SolraVio.Downloader.UI.Base;
 using SolraVio.Downloader.UI.Contexts;
 using SolraVio.Downloader.UI.Search;
 using SolraVio.Downloader.UI.Tools;
-using SolraVio.Downloader.UI.Types;
 using SolraVio.Downloader.YoutubeContentSearcher.InfoSearcher;
-using SolraVio.Miscellaneous.Models;
 using SolraVio.Miscellaneous.Tools;
 using NLog;
 
@@ -123,7 +118,7 @@ namespace SolraVio.Downloader.UI.ViewModels
 
             // The handler cancels every load in the download context's content load controller,
             // not only search requests.
-            Mediator<ApplicationGlobalMessage>.Instance.Register(StopSearchController, ApplicationGlobalMessage.StopSearchController);
+            Mediator<ApplicationGlobalMessage>.Instance.Register(StopSearchController, ApplicationGlobalMessage.ApplicationClosing);
             _wordsToHighlight = new ObservableCollection<string>();
 		    _previousSearchTime = DateTime.MinValue;
 		}

@@ -11,7 +11,6 @@ namespace SolraVio.Downloader.UI.ViewModels
 
     using MyDownloader.Core;
 
-    using SolraVio.Downloader.UI.Controllers;
     using SolraVio.Downloader.UI.Tools;
     using ThemeDescription = SolraVio.Downloader.UI.Tools.ColorThemeManager.ThemeDescription;
 
@@ -247,7 +246,7 @@ namespace SolraVio.Downloader.UI.ViewModels
             var dlg = new FolderBrowserDialog() {
                 SelectedPath = _userSettings.SaveToFolder,
                 ShowNewFolderButton = true,
-                Description = _applicationContext.GlobalContext.TranslationManager.Translate("wndSavePathCaption") 
+                Description = (string)_applicationContext.GlobalContext.TranslationManager.Translate("wndSavePathCaption") 
             };
             if (dlg.ShowDialog() == DialogResult.OK)
             {

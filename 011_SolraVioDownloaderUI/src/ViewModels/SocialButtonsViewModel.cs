@@ -27,11 +27,11 @@ namespace SolraVio.Downloader.UI.ViewModels
         /// </summary>
         private static readonly List<String> YoutubeMp3ConverterTwits = new List<String>()
             {
-                Properties.Resources.MsgTwitterYoutubeMP3Converter1,
-                Properties.Resources.MsgTwitterYoutubeMP3Converter2,
-                Properties.Resources.MsgTwitterYoutubeMP3Converter3,
-                Properties.Resources.MsgTwitterYoutubeMP3Converter4,
-                Properties.Resources.MsgTwitterYoutubeMP3Converter5,
+                SolraVio_Downloader_UI.MsgTwitterYoutubeMP3Converter1,
+                SolraVio_Downloader_UI.MsgTwitterYoutubeMP3Converter2,
+                SolraVio_Downloader_UI.MsgTwitterYoutubeMP3Converter3,
+                SolraVio_Downloader_UI.MsgTwitterYoutubeMP3Converter4,
+                SolraVio_Downloader_UI.MsgTwitterYoutubeMP3Converter5,
             };
 
         #region Constructors

@@ -898,10 +898,10 @@ namespace SolraVio.Downloader.UI.ViewModels
 
                 if (args.PropertyName == "State") //States of downloader
                 {
-                    // Starting also arrives after ResumeDownloadExecute restarts a paused
+                    // Working also arrives after ResumeDownloadExecute restarts a paused
                     // downloader, which leaves IsPaused set until this point. A queued download
                     // moving to active also lands here.
-                    if (_download.Downloader.State == ContentDownloaderState.Starting)
+                    if (_download.Downloader.State == ContentDownloaderState.Working)
                     {
                         OnDownloadStarted();
                         IsQueued = false;
@@ -919,7 +919,7 @@ namespace SolraVio.Downloader.UI.ViewModels
                     }
                     // A stopped download is removed from the manager and detached. This instance
                     // can then start again with a fresh Download.
-                    if (_download.Downloader.State == ContentDownloaderState.Stopped)
+                    if (_download.Downloader.State == ContentDownloaderState.Canceled)
                     {
                         _downloadManager.Remove(_download);
                         DetachFromDownload();
@@ -961,7 +961,7 @@ namespace SolraVio.Downloader.UI.ViewModels
                             _analyticsSender.SendEventTrackDownloadingFinished(_track.NativeTrack.ArtistName, _track.Name);
                         }
                     }
-                    else if (_download.Downloader.State == ContentDownloaderState.Faulted)
+                    else if (_download.Downloader.State == ContentDownloaderState.FinishedWithError)
                     {
                         GetAdvancedDataString();
                         // The error flag is set before DoStop, and DoStop leaves it untouched. The

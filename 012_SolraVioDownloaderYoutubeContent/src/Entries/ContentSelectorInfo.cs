@@ -11,6 +11,8 @@ namespace SolraVio.Downloader.YoutubeContentSearcher.Entries
         Youtube3x3,
         Youtube3x3Failed,
         YoutubeFirstRecord,
-        YoutubeUseFirstIfCanBuy
+        YoutubeUseFirstIfCanBuy,
+        NotFound,
+        UnknownDownloader
     }
 }

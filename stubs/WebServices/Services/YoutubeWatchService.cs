@@ -17,7 +17,7 @@ namespace WebServices
 
         public string[] Hosts
         {
-            get { return new[] { "www.youtube.com" }; }
+            get { return new[] { "www.youtube.com", "youtube.com" }; }
         }
 
         #endregion

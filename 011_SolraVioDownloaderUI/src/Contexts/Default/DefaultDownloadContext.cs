@@ -86,7 +86,7 @@ namespace SolraVio.Downloader.UI.Contexts.Default
             {
                 contextSearcherFactories.Add(InitializeYoutubeContentSearcherFactory());
             }
-            contextSearcherFactories.Add(new ContentSearcherDelegatedFactory(() => new LastFmContentSearcher(YoutubeContentSearchContext.CreateDefault())));
+            contextSearcherFactories.Add(new ContentSearcherDelegatedFactory(() => new LastFmContentSearcher(YoutubeContentSearchContext.CreateDefault(new ContextSearchSettings()))));
 
             return contextSearcherFactories;
         }
@@ -119,7 +119,7 @@ namespace SolraVio.Downloader.UI.Contexts.Default
         {
             return new ContentSearcherDelegatedFactory(() =>
             {
-                var context = YoutubeContentSearchContext.CreateDefault();
+                var context = YoutubeContentSearchContext.CreateDefault(new ContextSearchSettings());
                 context.ParsingIssueOccured += HandleParsingIssueOccured;
 
                 return new YoutubeContentSearcher.YoutubeContentSearcher(context) {IsStandardEntrySearchingEnabled = false};
