@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SolraVio.Tests
 {
+    [Collection("DeltaClock")]
     public class ClockTests
     {
         [Fact]

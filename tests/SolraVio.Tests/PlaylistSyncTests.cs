@@ -22,7 +22,7 @@ namespace SolraVio.Tests
 {
     // DeltaClock is one per process and ClockTests starts and stops it: sharing ClockTests' default
     // collection keeps the two classes from running at the same time.
-    [Collection("Test collection for SolraVio.Tests.ClockTests")]
+    [Collection("DeltaClock")]
     public class PlaylistSyncTests
     {
         #region Helpers

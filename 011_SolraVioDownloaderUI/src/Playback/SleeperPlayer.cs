@@ -59,28 +59,46 @@ namespace SolraVio.Downloader.Playback
 
         #region IContentPlayer Members
 
+        /// <summary>
+        /// Raised on a change of the state, of the position (while playing) and of the volume.
+        /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>
+        /// Raised when a content can't be opened.
+        /// </summary>
         public event GenericEventHandler<Exception> ErrorOccured;
 
+        /// <summary>
+        /// True while Initialize opens the content.
+        /// </summary>
         public bool IsInitialization
         {
             get { return _isInitialization; }
             private set { SetFlag(ref _isInitialization, value, "IsInitialization"); }
         }
 
+        /// <summary>
+        /// True once a content is open and can be played.
+        /// </summary>
         public bool IsInitialized
         {
             get { return _isInitialized; }
             private set { SetFlag(ref _isInitialized, value, "IsInitialized"); }
         }
 
+        /// <summary>
+        /// True while playing.
+        /// </summary>
         public bool IsPlayed
         {
             get { return _isPlayed; }
             private set { SetFlag(ref _isPlayed, value, "IsPlayed"); }
         }
 
+        /// <summary>
+        /// True once playing has reached the end, until the next Play.
+        /// </summary>
         public bool IsFinished
         {
             get { return _isFinished; }
@@ -95,6 +113,9 @@ namespace SolraVio.Downloader.Playback
             get { return false; }
         }
 
+        /// <summary>
+        /// The position of playing in the content.
+        /// </summary>
         public TimeSpan Position
         {
             get
@@ -106,6 +127,9 @@ namespace SolraVio.Downloader.Playback
             }
         }
 
+        /// <summary>
+        /// The length of the content.
+        /// </summary>
         public TimeSpan Duration
         {
             get
@@ -166,6 +190,9 @@ namespace SolraVio.Downloader.Playback
             }
         }
 
+        /// <summary>
+        /// The content given to Initialize; null after Reset.
+        /// </summary>
         public IContentInfo CurrentContentInfo
         {
             get { return _currentContentInfo; }
@@ -261,6 +288,9 @@ namespace SolraVio.Downloader.Playback
             _positionTimer.Change(0, PositionUpdateInterval);
         }
 
+        /// <summary>
+        /// Pauses where playing has got to.
+        /// </summary>
         public void Pause()
         {
             lock (_lock)
@@ -278,6 +308,9 @@ namespace SolraVio.Downloader.Playback
             NotifyPropertyChanged("Position");
         }
 
+        /// <summary>
+        /// Moves the position of playing.
+        /// </summary>
         public void Seek(TimeSpan position)
         {
             lock (_lock)
@@ -319,6 +352,9 @@ namespace SolraVio.Downloader.Playback
 
         #region IDisposable Members
 
+        /// <summary>
+        /// Frees the content and stops the timer.
+        /// </summary>
         public void Dispose()
         {
             Reset();

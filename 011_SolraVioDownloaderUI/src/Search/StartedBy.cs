@@ -7,6 +7,8 @@ namespace SolraVio.Downloader.UI.Search
     {
         ArtistNameClick,
         TagNameClick,
-        ArtistTopAlbumsClick
+        ArtistTopAlbumsClick,
+        SearchButtonClick,
+        SuggestionClick
     }
 }

@@ -48,8 +48,19 @@ namespace SolraVio.Downloader.UI.Tools
         /// </summary>
         public bool IsSearching { get; private set; }
 
+        /// <summary>
+        /// Raised with the contents of all searchers, best rank first.
+        /// </summary>
         public event GenericEventHandler<IContentSearcher, ITrack, IEnumerable<IContentInfo>> Completed;
+
+        /// <summary>
+        /// Raised by Stop.
+        /// </summary>
         public event EventHandler Cancelled;
+
+        /// <summary>
+        /// Raised with the last error when no searcher found anything and one of them failed.
+        /// </summary>
         public event GenericEventHandler<IContentSearcher, Exception, ITrack> ErrorOccured;
 
         /// <summary>

@@ -432,9 +432,9 @@ namespace SolraVio.Downloader.UI.ViewModels
         private void TrackPlayerOnErrorOccured(object sender, Exception exception)
         {
             var playerException = exception as TrackPlayerException;
-            // Only a missing file marks the content unavailable. Every error resets the busy,
-            // playing and finished flags, but none clears the unavailable flag.
-            if (playerException != null && playerException.Error == TrackPlayerException.ErrorKind.FileNotExist)
+            // Only content that can't be found marks the content unavailable. Every error resets
+            // the busy, playing and finished flags, but none clears the unavailable flag.
+            if (playerException != null && playerException.Error == TrackPlayerException.ErrorKind.ContentUnavailable)
                 this.IsContentUnavailable = true;
 
             this.IsBusy = false;

@@ -85,7 +85,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher.Fingerprints
                         {
                             // Negative values are reinterpreted bitwise as uint; a value with no
                             // integer text throws FormatException.
-                            value = unchecked((uint)Int32.Parse(strVal));
+                            value = unchecked((uint)Int64.Parse(strVal));
                             fingerprints.Add(value);
                         }
                     }

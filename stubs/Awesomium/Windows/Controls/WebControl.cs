@@ -14,7 +14,6 @@ namespace Awesomium.Windows.Controls
     {
         #region Events
 
-#pragma warning disable 67
         public event EventHandler<BeginLoadingEventArgs> BeginLoading;
         public event EventHandler<BeginNavigationEventArgs> BeginNavigation;
         public event EventHandler Crashed;
@@ -43,7 +42,6 @@ namespace Awesomium.Windows.Controls
         public event EventHandler<UrlEventArgs> TargetUrlChanged;
         public event EventHandler<ReceiveTitleEventArgs> TitleReceived;
         public event EventHandler<ChangeToolTipEventArgs> ToolTipChanged;
-#pragma warning restore 67
 
         #endregion
 

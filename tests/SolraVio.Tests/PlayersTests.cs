@@ -1,0 +1,151 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Awesomium.Core;
+using SolraVio.AwesomiumUtils;
+using SolraVio.Downloader.AudioExtractor;
+using SolraVio.Interface;
+using SolraVio.Playback;
+using SolraVio.Playback.Universal;
+using Un4seen.Bass;
+using WebServices;
+using Xunit;
+
+namespace SolraVio.Tests
+{
+    public class PlayersTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "PlayersTests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _file;
+
+        public PlayersTests()
+        {
+            // The program initializes the device at start; a second call is refused.
+            Bass.BASS_Init(0, 48000, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
+            Directory.CreateDirectory(_folder);
+            _file = Path.Combine(_folder, "tone.mp3");
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i sine=frequency=440:duration=1.5 -ac 2 \"" + _file + "\"") { UseShellExecute = false });
+            ffmpeg.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        #region UniversalPlayer
+
+        [Fact]
+        public void UniversalPlayer_PlaysAToken_PausesSeeksAndFinishes()
+        {
+            var player = new UniversalPlayer(new HybridYoutubeParser());
+            player.Volume = 0.5;
+            player.Initialize(new TrackToken { Url = _file, ContentProviderId = "local" });
+            player.Volume = 0.8;
+
+            Assert.True(player.IsInitialized);
+            Assert.InRange(player.Duration.TotalSeconds, 1.45, 1.6);
+
+            player.Play();
+            Thread.Sleep(300);
+            player.Pause();
+            TimeSpan paused = player.Position;
+            Thread.Sleep(150);
+
+            Assert.False(player.IsPlayed);
+            Assert.InRange(paused.TotalSeconds, 0.2, 1.5);
+            Assert.Equal(paused, player.Position);
+
+            using (var finished = new ManualResetEventSlim())
+            {
+                player.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == "IsFinished" && player.IsFinished)
+                    {
+                        finished.Set();
+                    }
+                };
+                player.Seek(TimeSpan.FromSeconds(1.2));
+                Assert.InRange(player.Position.TotalSeconds, 1.19, 1.21);
+                player.Play();
+
+                Assert.True(finished.Wait(3000));
+            }
+            player.Reset();
+            Assert.False(player.IsInitialized);
+        }
+
+        [Fact]
+        public void UniversalPlayer_YoutubeToken_IsResolvedThroughTheWatchPage()
+        {
+            var server = WebServer.Shared;
+            var player = new UniversalPlayer(new HybridYoutubeParser());
+            player.Initialize(new TrackToken { Url = "https://www.youtube.com/watch?v=MaVlateTram", ContentProviderId = "youtube.com" });
+            try
+            {
+                Assert.True(player.IsInitialized);
+                Assert.InRange(player.Duration.TotalSeconds, 4.9, 5.1);
+                lock (server.Received)
+                {
+                    int watch = server.Received.FindIndex(r => r.Path == "/watch" && r.Query.Contains("MaVlateTram"));
+                    int media = server.Received.FindIndex(r => r.Path == "/videoplayback" && r.Query.Contains("id=MaVlateTram"));
+                    Assert.InRange(watch, 0, media - 1);
+                }
+
+                player.Play();
+                SpinWait.SpinUntil(() => player.Position > TimeSpan.Zero && player.Downloaded > TimeSpan.Zero, 3000);
+                Assert.True(player.Position > TimeSpan.Zero);
+                Assert.True(player.Downloaded > TimeSpan.Zero);
+            }
+            finally
+            {
+                player.Reset();
+            }
+        }
+
+        [Fact]
+        public void UniversalPlayer_TokenThatCannotBeOpened_RaisesThePlayersError()
+        {
+            var player = new UniversalPlayer(new HybridYoutubeParser());
+            TrackPlayerErrorEventArgs error = null;
+            player.ErrorOccured += (sender, e) => error = (TrackPlayerErrorEventArgs)e;
+            player.Initialize(new TrackToken { Url = Path.Combine(_folder, "missing.mp3"), ContentProviderId = "local" });
+
+            player.Play();
+
+            Assert.Equal(TrackPlayerErrorEventArgs.ErrorKind.PlayerError, error.Error);
+            Assert.True(player.IsFinished);
+        }
+
+        #endregion
+
+        #region AwesomiumUtils
+
+        [Fact]
+        public void Utils_GetSafeValues_ConvertJavascriptValues()
+        {
+            Assert.Equal(TimeSpan.FromSeconds(75), Utils.GetSafeTimeSpanValue(() => new JSValue(75)));
+            Assert.Equal(TimeSpan.FromSeconds(2), Utils.GetSafeTimeSpanValue(() => new JSValue(2.9)));
+            Assert.True(Utils.GetSafeBooleanValue(() => new JSValue(true)));
+            Assert.Equal(0.25, Utils.GetSafeDoubleValue(() => new JSValue(0.25)));
+            Assert.Equal(3d, Utils.GetSafeDoubleValue(() => new JSValue(3)));
+            Assert.Equal(7, Utils.GetSafeIntValue(() => new JSValue(7)));
+            Assert.Equal("abc", Utils.GetSafeStringValue(() => new JSValue("abc")));
+        }
+
+        [Fact]
+        public void Utils_GetSafeValues_FallBackForNullOrWrongTypes()
+        {
+            Assert.Equal(TimeSpan.Zero, Utils.GetSafeTimeSpanValue(() => null));
+            Assert.Equal(TimeSpan.Zero, Utils.GetSafeTimeSpanValue(() => new JSValue("12")));
+            Assert.False(Utils.GetSafeBooleanValue(() => new JSValue(1)));
+            Assert.Equal(0d, Utils.GetSafeDoubleValue(() => new JSValue()));
+            Assert.Equal(0, Utils.GetSafeIntValue(() => new JSValue(3.0)));
+            Assert.Equal(string.Empty, Utils.GetSafeStringValue(() => new JSValue(5)));
+        }
+
+        #endregion
+    }
+}
