@@ -134,7 +134,7 @@ namespace WebServices
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                new Thread(() => Serve(context)) { IsBackground = true }.Start();
             }
         }
 
