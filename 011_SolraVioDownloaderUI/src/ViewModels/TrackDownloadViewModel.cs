@@ -101,8 +101,17 @@ namespace SolraVio.Downloader.UI.ViewModels
 
         private string _trackDataString;
 
-        private ShareTracksView _shareTracksView;
+        /// <summary>
+        /// The share window is kept as object, so that loading this class needs no WPF assembly.
+        /// </summary>
+        private object _shareTracksViewWindow;
         private ShareTracksViewModel _shareTracksViewModel;
+
+        private ShareTracksView _shareTracksView
+        {
+            get { return (ShareTracksView)_shareTracksViewWindow; }
+            set { _shareTracksViewWindow = value; }
+        }
 
         #endregion Fields
 
