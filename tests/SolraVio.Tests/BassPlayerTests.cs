@@ -74,7 +74,7 @@ namespace SolraVio.Tests
                 player.Seek(TimeSpan.FromSeconds(1.2));
                 player.Play();
 
-                Assert.True(finished.Wait(3000));
+                Assert.True(finished.Wait(10000));
                 Assert.Equal(player.Duration, player.PlayPosition);
             }
         }

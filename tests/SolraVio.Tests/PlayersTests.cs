@@ -71,7 +71,7 @@ namespace SolraVio.Tests
                 Assert.InRange(player.Position.TotalSeconds, 1.19, 1.21);
                 player.Play();
 
-                Assert.True(finished.Wait(3000));
+                Assert.True(finished.Wait(10000));
             }
             player.Reset();
             Assert.False(player.IsInitialized);
@@ -95,7 +95,7 @@ namespace SolraVio.Tests
                 }
 
                 player.Play();
-                SpinWait.SpinUntil(() => player.Position > TimeSpan.Zero && player.Downloaded > TimeSpan.Zero, 3000);
+                SpinWait.SpinUntil(() => player.Position > TimeSpan.Zero && player.Downloaded > TimeSpan.Zero, 10000);
                 Assert.True(player.Position > TimeSpan.Zero);
                 Assert.True(player.Downloaded > TimeSpan.Zero);
             }

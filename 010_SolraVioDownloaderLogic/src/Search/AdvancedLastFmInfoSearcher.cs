@@ -237,12 +237,16 @@ namespace SolraVio.Downloader.Logic.Search
         }
 
         /// <summary>
-        /// One page of artist.getTopTracks; true when more pages follow.
+        /// One page of artist.getTopTracks, or of tag.getTopTracks for a tag ("#" and its name);
+        /// true when more pages follow.
         /// </summary>
         private bool SearchTopArtistTracks()
         {
-            var topTracks = Request(string.Format("method=artist.gettoptracks&artist={0}&page={1}&limit={2}", Uri.EscapeDataString(_query), _page, TracksPerPage))
-                .GetJSONObject("toptracks");
+            var isTag = _query.StartsWith("#");
+            var topTracks = Request(isTag
+                    ? string.Format("method=tag.gettoptracks&tag={0}&page={1}&limit={2}", Uri.EscapeDataString(_query.Substring(1)), _page, TracksPerPage)
+                    : string.Format("method=artist.gettoptracks&artist={0}&page={1}&limit={2}", Uri.EscapeDataString(_query), _page, TracksPerPage))
+                .GetJSONObject(isTag ? "tracks" : "toptracks");
             var tracks = topTracks.GetJSONArray("track");
             for (var i = 0; i < tracks.Length; i++)
             {

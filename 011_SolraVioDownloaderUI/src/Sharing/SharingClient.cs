@@ -240,7 +240,7 @@ namespace SolraVio.Downloader.UI.Sharing
             // wait, then runs on the dispatcher thread.
             if (Thread.CurrentThread != this.mainDispatcher.Thread)
             {
-                this.mainDispatcher.BeginInvoke(new Action(() => this.ProcessSuccess(action)));
+                this.mainDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => this.ProcessSuccess(action)));
                 return;
             }
 
@@ -258,7 +258,7 @@ namespace SolraVio.Downloader.UI.Sharing
         {
             if (Thread.CurrentThread != this.mainDispatcher.Thread)
             {
-                this.mainDispatcher.BeginInvoke(new Action(() => this.ProcessError(exception)));
+                this.mainDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => this.ProcessError(exception)));
                 return;
             }
 

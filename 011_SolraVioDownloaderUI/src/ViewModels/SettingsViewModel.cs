@@ -141,9 +141,8 @@ namespace SolraVio.Downloader.UI.ViewModels
             }
             set
             {
-                // The cached field starts at 0, so a first assignment of 0 is ignored even when
-                // the stored limit differs.
-                if (_limitOfSpeedDownload == value)
+                // Compared with the stored limit, as the flags above are.
+                if (_userSettings.LimitOfSpeedDownload == value)
                     return;
                 _limitOfSpeedDownload = value;
                 _userSettings.LimitOfSpeedDownload = _limitOfSpeedDownload;

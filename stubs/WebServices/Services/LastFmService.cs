@@ -23,7 +23,9 @@ namespace WebServices
                 { "track.search", TrackSearch },
                 { "track.getInfo", TrackGetInfo },
                 { "album.getInfo", AlbumGetInfo },
-                { "artist.getTopTracks", ArtistGetTopTracks }
+                { "artist.getTopTracks", ArtistGetTopTracks },
+                { "tag.getTopArtists", TagGetTopArtists },
+                { "tag.getTopTracks", TagGetTopTracks }
             };
 
         #endregion
@@ -258,6 +260,68 @@ namespace WebServices
                     }
                 }
             };
+        }
+
+        /// <summary>
+        /// The artists of a tag: those the genre lists, then those carrying the tag.
+        /// </summary>
+        private static List<string> TagArtists(WebServer server, string tag)
+        {
+            var genre = server.Catalog.Genres.FirstOrDefault(g => string.Equals(g.Name, tag, StringComparison.OrdinalIgnoreCase));
+            return (genre != null ? genre.Artists : new List<string>())
+                .Concat(server.Catalog.Artists.Where(a => a.Tags.Contains(tag, StringComparer.OrdinalIgnoreCase)).Select(a => a.Name))
+                .Distinct().ToList();
+        }
+
+        private static JObject PageAttributes(string tag, int page, int limit, int total)
+        {
+            return new JObject
+            {
+                { "tag", tag }, { "page", page.ToString() }, { "perPage", limit.ToString() },
+                { "totalPages", ((total + limit - 1) / limit).ToString() }, { "total", total.ToString() }
+            };
+        }
+
+        /// <summary>
+        /// The tag's artists with their pictures; an artist the catalog doesn't hold has picture
+        /// addresses that find no image.
+        /// </summary>
+        private static JObject TagGetTopArtists(WebServer server, NameValueCollection query)
+        {
+            var page = Number(query, "page", 1);
+            var limit = Number(query, "limit", 50);
+            var all = TagArtists(server, query["tag"]);
+            var artists = Catalog.Page(all, page, limit).Select((name, i) =>
+            {
+                var artist = server.Catalog.FindArtist(name);
+                return new JObject
+                {
+                    { "name", name }, { "mbid", artist != null ? artist.Mbid : "" }, { "url", PageUrl(name) }, { "streamable", "0" },
+                    { "image", Images(artist != null ? artist.Mbid : "") },
+                    { "@attr", new JObject { { "rank", ((page - 1) * limit + i + 1).ToString() } } }
+                };
+            });
+            return new JObject { { "topartists", new JObject { { "artist", new JArray(artists) }, { "@attr", PageAttributes(query["tag"], page, limit, all.Count) } } } };
+        }
+
+        /// <summary>
+        /// The tracks of the tag's artists, most viewed video first.
+        /// </summary>
+        private static JObject TagGetTopTracks(WebServer server, NameValueCollection query)
+        {
+            var page = Number(query, "page", 1);
+            var limit = Number(query, "limit", 50);
+            var artists = TagArtists(server, query["tag"]);
+            var all = server.Catalog.Tracks.Where(t => artists.Contains(t.Album.Artist))
+                .OrderByDescending(t => t.Video == null || server.Catalog.FindVideo(t.Video) == null ? 0 : server.Catalog.FindVideo(t.Video).Views)
+                .ToList();
+            var tracks = Catalog.Page(all, page, limit).Select((t, i) => new JObject
+            {
+                { "name", t.Title }, { "duration", t.Duration.ToString() }, { "mbid", "" }, { "url", PageUrl(t.Album.Artist, t.Title) },
+                { "artist", ArtistObject(server, t.Album.Artist) }, { "image", Images(t.Album.Mbid) },
+                { "@attr", new JObject { { "rank", ((page - 1) * limit + i + 1).ToString() } } }
+            });
+            return new JObject { { "tracks", new JObject { { "track", new JArray(tracks) }, { "@attr", PageAttributes(query["tag"], page, limit, all.Count) } } } };
         }
 
         #endregion
