@@ -360,6 +360,10 @@ namespace Un4seen.Bass
             catch (InvalidOperationException)
             {
             }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // The decoder ended on its own between the check and the kill.
+            }
             _decoder.Dispose();
             _decoder = null;
             _aheadCount = 0;
