@@ -29,7 +29,7 @@ namespace SolraVio.Tests
 
         private static readonly object GuiThreadLock = new object();
 
-        private static readonly Lazy<string> EntryFolder = new Lazy<string>(MakeEntryAssembly);
+        internal static readonly Lazy<string> EntryFolder = new Lazy<string>(MakeEntryAssembly);
 
         #region Search
 
@@ -294,7 +294,7 @@ namespace SolraVio.Tests
         /// <summary>
         /// Runs a WPF dispatcher on a thread of its own as the program's interface thread.
         /// </summary>
-        private static void StartGuiThread()
+        internal static void StartGuiThread()
         {
             lock (GuiThreadLock)
             {

@@ -851,10 +851,11 @@ namespace SolraVio.Downloader.UI.ViewModels
             if (!CanAcceptCommands || !IsDownloading) return;
             // Clearing _isDownloadStarted and _tracksToCopy stops late finishes from being copied
             // and new tracks from being started. _isCancellation keeps commands blocked until no
-            // track is active.
+            // track is active. A cancelled album is no longer paused.
             _isCancellation = true;
             _isDownloadStarted = false;
             _tracksToCopy.Clear();
+            IsPaused = false;
             UpdateCanAcceptCommands();
             foreach (TrackViewModel trackViewModel in Tracks)
             {

@@ -91,6 +91,12 @@ namespace SolraVio.Downloader.UI.ViewModels
         private readonly DownloadStateController _downloadStateController;
         private DownloadStateController.DownloadState _previousState;
         private string _downloadingPath;
+
+        /// <summary>
+        /// A file found at the planned path when the download started. The downloader writes
+        /// beside it, so a stop leaves it.
+        /// </summary>
+        private string _existingFilePath;
         private readonly IApplicationContext _applicationContext;
 
         /// <summary>
@@ -907,7 +913,7 @@ namespace SolraVio.Downloader.UI.ViewModels
 
                 if (args.PropertyName == "State") //States of downloader
                 {
-                    // Working also arrives after ResumeDownloadExecute restarts a paused
+                    // Working also arrives after ResumeDownloadExecute resumes a paused
                     // downloader, which leaves IsPaused set until this point. A queued download
                     // moving to active also lands here.
                     if (_download.Downloader.State == ContentDownloaderState.Working)
@@ -1185,10 +1191,10 @@ namespace SolraVio.Downloader.UI.ViewModels
                 }
 
                 // A live _download means the pause happened mid-download, so the same downloader
-                // is restarted. Without one, the pause happened while queued or searching.
+                // is resumed. Without one, the pause happened while queued or searching.
                 if (_download != null)
                 {
-                    _download.Downloader.Start();
+                    _download.Downloader.Resume();
                     return;
                 }
 
@@ -1341,6 +1347,7 @@ namespace SolraVio.Downloader.UI.ViewModels
             if (_download.Info != null)
             {
                 _download.TargetPath = DownloadingFilePath;
+                _existingFilePath = File.Exists(DownloadingFilePath) ? DownloadingFilePath : null;
                 // Add returning true means the manager queued the download. False is treated as
                 // started immediately.
                 if (_downloadManager.Add(_download))
@@ -1364,6 +1371,7 @@ namespace SolraVio.Downloader.UI.ViewModels
             if (_download != null)
             {
                 var download = _download;
+                var existingFilePath = _existingFilePath;
 
                 // Detach before stopping, so the Stopped state raised by Stop() is not handled
                 // here a second time. Take a local copy because detaching nulls the field.
@@ -1377,10 +1385,12 @@ namespace SolraVio.Downloader.UI.ViewModels
                                               {
                                                   _downloadManager.ForceRemove(download);
                                                   download.Downloader.Stop();
+                                                  // The downloader stops at its next check, and only then is its file complete.
+                                                  SpinWait.SpinUntil(() => download.Downloader.State != ContentDownloaderState.Working && download.Downloader.State != ContentDownloaderState.Paused, 10000);
 
-                                                  if (File.Exists(DownloadingFilePath))
+                                                  if (download.TargetPath != existingFilePath && File.Exists(download.TargetPath))
                                                   {
-                                                      WaitForFileAndDelete(DownloadingFilePath);
+                                                      WaitForFileAndDelete(download.TargetPath);
                                                   }
                                               }
                                               catch
@@ -1420,7 +1430,7 @@ namespace SolraVio.Downloader.UI.ViewModels
                         return;
                     }
 
-                    File.Delete(DownloadingFilePath);
+                    File.Delete(file);
                 }
                 catch
                 {
