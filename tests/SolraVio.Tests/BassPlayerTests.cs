@@ -8,15 +8,19 @@ using Xunit;
 
 namespace SolraVio.Tests
 {
-    public class BassPlayerTests : IDisposable
+    /// <summary>
+    /// A temp folder with a 1.5 s tone made by ffmpeg, the audio device initialized as the program
+    /// does at start (App.InitializeBass; a second call is refused).
+    /// </summary>
+    public abstract class ToneFileTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "BassPlayerTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string _file;
+        protected readonly string _folder;
+        protected readonly string _file;
 
-        public BassPlayerTests()
+        protected ToneFileTests()
         {
-            // The program initializes the device at start (App.InitializeBass); a second call is refused.
             Bass.BASS_Init(0, 48000, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
+            _folder = Path.Combine(Path.GetTempPath(), GetType().Name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_folder);
             _file = Path.Combine(_folder, "tone.mp3");
             var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i sine=frequency=440:duration=1.5 -ac 2 \"" + _file + "\"") { UseShellExecute = false });
@@ -27,7 +31,10 @@ namespace SolraVio.Tests
         {
             Directory.Delete(_folder, true);
         }
+    }
 
+    public class BassPlayerTests : ToneFileTests
+    {
         [Fact]
         public void DurationIsTheFiles()
         {

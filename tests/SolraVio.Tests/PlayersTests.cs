@@ -15,26 +15,8 @@ using Xunit;
 
 namespace SolraVio.Tests
 {
-    public class PlayersTests : IDisposable
+    public class PlayersTests : ToneFileTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "PlayersTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string _file;
-
-        public PlayersTests()
-        {
-            // The program initializes the device at start; a second call is refused.
-            Bass.BASS_Init(0, 48000, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
-            Directory.CreateDirectory(_folder);
-            _file = Path.Combine(_folder, "tone.mp3");
-            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i sine=frequency=440:duration=1.5 -ac 2 \"" + _file + "\"") { UseShellExecute = false });
-            ffmpeg.WaitForExit();
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
         #region UniversalPlayer
 
         [Fact]
