@@ -11,8 +11,8 @@ namespace SolraVio.Downloader.InfoSearch.Models
 
         #region Fields (6) 
 
-        private string _artistName;
-        private string _trackName;
+        protected string _artistName;
+        protected string _trackName;
         private TimeSpan _duration;
         private string _albumName;
         private int? _albumYear;

@@ -1,15 +1,13 @@
 using System;
-using System.ComponentModel;
 using GoCartMonad;
-using SolraVio.Downloader.PluginCommons;
-using SolraVio.Miscellaneous.Tools;
+using SolraVio.Downloader.InfoSearch.Models;
 
 namespace SolraVio.Downloader.Logic.Search
 {
     /// <summary>
     /// A track known to Last.fm whose YouTube video is found on demand (ExtractVideoId).
     /// </summary>
-    public abstract class LastFmTrack : ITrack
+    public abstract class LastFmTrack : Track
     {
         #region Constants
 
@@ -17,126 +15,7 @@ namespace SolraVio.Downloader.Logic.Search
 
         #endregion
 
-        #region Fields
-
-        protected string _artistName;
-        protected string _trackName;
-        private string _albumName;
-        private int? _albumYear;
-        private TimeSpan _duration;
-        private string _coverUrl;
-
-        #endregion
-
         #region Properties
-
-        /// <summary>
-        /// The track name.
-        /// </summary>
-        public string TrackName
-        {
-            get { return _trackName; }
-            set
-            {
-                if (_trackName == value)
-                {
-                    return;
-                }
-
-                _trackName = value;
-                OnPropertyChanged("TrackName");
-            }
-        }
-
-        /// <summary>
-        /// The artist name.
-        /// </summary>
-        public string ArtistName
-        {
-            get { return _artistName; }
-            set
-            {
-                if (_artistName == value)
-                {
-                    return;
-                }
-
-                _artistName = value;
-                OnPropertyChanged("ArtistName");
-            }
-        }
-
-        /// <summary>
-        /// The album name, when known.
-        /// </summary>
-        public string AlbumName
-        {
-            get { return _albumName; }
-            set
-            {
-                if (_albumName == value)
-                {
-                    return;
-                }
-
-                _albumName = value;
-                OnPropertyChanged("AlbumName");
-            }
-        }
-
-        /// <summary>
-        /// The release year of the album, when known.
-        /// </summary>
-        public int? AlbumYear
-        {
-            get { return _albumYear; }
-            set
-            {
-                if (_albumYear == value)
-                {
-                    return;
-                }
-
-                _albumYear = value;
-                OnPropertyChanged("AlbumYear");
-            }
-        }
-
-        /// <summary>
-        /// The duration of the track.
-        /// </summary>
-        public TimeSpan Duration
-        {
-            get { return _duration; }
-            set
-            {
-                if (_duration == value)
-                {
-                    return;
-                }
-
-                _duration = value;
-                OnPropertyChanged("Duration");
-            }
-        }
-
-        /// <summary>
-        /// The address of the album cover, when known.
-        /// </summary>
-        public string CoverUrl
-        {
-            get { return _coverUrl; }
-            set
-            {
-                if (_coverUrl == value)
-                {
-                    return;
-                }
-
-                _coverUrl = value;
-                OnPropertyChanged("CoverUrl");
-            }
-        }
 
         /// <summary>
         /// The id of the track's YouTube video once it has been looked for; empty when none was
@@ -146,15 +25,6 @@ namespace SolraVio.Downloader.Logic.Search
         {
             get { return null; }
         }
-
-        #endregion
-
-        #region Events
-
-        /// <summary>
-        /// Raised after a property has changed.
-        /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged;
 
         #endregion
 
@@ -176,14 +46,6 @@ namespace SolraVio.Downloader.Logic.Search
             return requester.RequestSource(string.Format(LastFmPageUrlTemplate, EscapePageName(_artistName), EscapePageName(_trackName)));
         }
 
-        /// <summary>
-        /// The artist is always shown with the track.
-        /// </summary>
-        public bool IsArtistNameNecessary()
-        {
-            return true;
-        }
-
         #endregion
 
         #region Protected methods
@@ -194,14 +56,6 @@ namespace SolraVio.Downloader.Logic.Search
         protected void OnVideoIdReceived()
         {
             OnPropertyChanged("VideoId");
-        }
-
-        /// <summary>
-        /// Tells the listeners that the named property has changed.
-        /// </summary>
-        protected void OnPropertyChanged(string propertyName)
-        {
-            EventsHelper.Raise(PropertyChanged, this, new PropertyChangedEventArgs(propertyName));
         }
 
         #endregion
