@@ -280,7 +280,8 @@ namespace SolraVio.Tests
                 Until(() => track.IsPaused);
                 track.ResumeDownload.Execute(null);
 
-                Until(() => track.IsFinished);
+                // IsFinished is set before the other flags are cleared.
+                Until(() => track.IsFinished && !track.IsPaused && !track.IsDownloading);
                 Assert.False(track.IsPaused || track.IsDownloading);
                 Assert.Equal(new[] { "Neon Rain.mp3" }, Directory.GetFiles(session.UserSettings.SaveToFolder).Select(Path.GetFileName));
             }
@@ -354,7 +355,8 @@ namespace SolraVio.Tests
                 Assert.True(first.IsPaused && second.IsPaused);
                 bar.PauseDownloadsCommand.Execute(null);
 
-                Until(() => first.IsFinished && second.IsFinished);
+                // The bar follows once the downloads have cleared their flags after IsFinished.
+                Until(() => first.IsFinished && second.IsFinished && !bar.IsWorking && !bar.IsPaused);
                 Assert.False(bar.IsWorking || bar.IsPaused);
                 Assert.True(File.Exists(session.Music("Quarry Song.mp3")) && File.Exists(session.Music("Owl Parliament.mp3")));
             }
