@@ -247,6 +247,22 @@ namespace SolraVio.Tests
         }
 
         [Fact]
+        public void ATagSuggestionSearchesTheTagsTopTracks()
+        {
+            var search = NewSearchViewModel();
+
+            GuiThreadDispatcher.Instance.InvokeGuiThreadAction(() => search.SuggestCommand.Execute("#jazz"));
+
+            WaitFor(() => OnGui(() => search.SuggestionViewModels.Any(s => s.Text == "#jazz")));
+            var tag = OnGui(() => search.SuggestionViewModels.First(s => s.Text == "#jazz"));
+            // What MainView does when a suggestion is picked.
+            search.SearchText = tag.Text;
+            search.SearchCommand.Execute(new SearchStatisticsInfo(StartedBy.SuggestionClick, search.SearchText, ItWas.Suggestion, tag.HasArtistOnly));
+            WaitFor(() => !search.IsSearching);
+            Assert.Equal("Late Tram", search.SearchResultViewModel.Albums.Single().Tracks.Single().Name);
+        }
+
+        [Fact]
         public void BackAndForwardRestoreEarlierSearchesAndClearingEmptiesTheResults()
         {
             var search = NewSearchViewModel();

@@ -176,7 +176,8 @@ namespace SolraVio.Downloader.Logic.Search
                 switch (_mode)
                 {
                     case SearchMode.Text:
-                        hasMoreResults = SearchByText();
+                        // A tag ("#" and its name), typed or picked as a suggestion, is searched as the tag.
+                        hasMoreResults = _query.StartsWith("#") ? SearchTopArtistTracks() : SearchByText();
                         break;
                     case SearchMode.TopArtistTracks:
                         hasMoreResults = SearchTopArtistTracks();
