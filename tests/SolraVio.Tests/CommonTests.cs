@@ -14,6 +14,8 @@ using Common.Services.ContentProcessing;
 using FmUpdater;
 using GAnalytics.GAnalytics;
 using Microsoft.Win32;
+using SolraVio.Downloader.SCollector.GoogleAnalytics;
+using SolraVio.Downloader.UI.ViewModels;
 using WebServices;
 using Xunit;
 
@@ -24,22 +26,6 @@ namespace SolraVio.Tests
         #region Helpers
 
         private const string DefaultSettingsResource = "Common.Resources.DefaultSettings.default_update_settings.json";
-
-        private class UpdatePage : UpdatePageRealBase
-        {
-            private readonly Version _version;
-
-            public UpdatePage(Version version, ApplicationSettings settings, AnalyticsCollectorBase collector)
-                : base(new DummyUpdateStatisticsSender(), settings, collector)
-            {
-                _version = version;
-            }
-
-            protected override UpdateStatus GetUpdateStatus(CultureInfo culture)
-            {
-                return AppUpdater.CheckForUpdate(AppType.boom, _version, culture);
-            }
-        }
 
         private class Clock : ITimeProvider
         {
@@ -108,34 +94,58 @@ namespace SolraVio.Tests
         }
 
         [Fact]
-        public void UpdateCheckShowsThePageOnlyForANewerVersion()
+        public void UpdatePageIsShownForANewerVersionAndItsButtonReportsTheShowCount()
         {
             var server = WebServer.Shared;
+            var newest = server.Catalog.Updates["boom"];
             WithKey(key =>
             {
                 var settings = new ApplicationSettings(ApplicationSettings.ApplicationType.DravotoYoutubeToMp3, @"Software\Dravoto\" + key);
                 var clientId = Guid.NewGuid().ToString();
                 var collector = GAnalyticsAsyncCollector.Create("UA-00000000-1", clientId, () => true, null, null);
-                foreach (var version in new[] { "2.5.0.0", "1.0.0.0" })
+                var shutdown = new Shutdown();
+                try
                 {
-                    var page = new UpdatePage(new Version(version), settings, collector);
-                    var advertising = new AdvertisingMainPageViewModel(new IAdvertisingPage[] { page });
-                    var raised = new ManualResetEvent(false);
-                    advertising.UpdateAdvertising += (s, e) =>
+                    foreach (var version in new[] { newest, typeof(UpdatePageBoom).Assembly.GetName().Version.ToString() })
                     {
+                        server.Catalog.Updates["boom"] = version;
+                        // The pages as MainViewModel joins them.
+                        var page = new UpdatePageBoom(new BoomUpdateStatisticsSender(collector), settings, collector);
+                        page.Updater = new OnlineInstallerUpdaterFactory(new NotificationAfterInstallationDetector(new RegistrySettings(key)),
+                            new OnlineInstallerRunner("fr"), shutdown).CreateInstance();
+                        var social = new SocialButtonsViewModel(null);
+                        var advertising = new AdvertisingMainPageViewModel(new IAdvertisingPage[] { page, social });
+                        var raised = new ManualResetEvent(false);
+                        advertising.UpdateAdvertising += (s, e) =>
+                        {
+                            advertising.Show();
+                            raised.Set();
+                        };
                         advertising.Show();
-                        raised.Set();
-                    };
-                    advertising.Show();
-                    page.StartUpdateCheck();
+                        page.StartUpdateCheck();
 
-                    var newer = version == "1.0.0.0";
-                    Assert.Equal(newer, raised.WaitOne(newer ? 10000 : 1000));
-                    Assert.Equal(newer, page.NeedToShow());
+                        var newer = version == newest;
+                        Assert.Equal(newer, raised.WaitOne(newer ? 10000 : 1000));
+                        Assert.Same(newer ? (IAdvertisingPage)page : social, advertising.CurrentPage);
+                        if (newer)
+                        {
+                            // The view's update button.
+                            ((UpdatePageRealBase)advertising.CurrentPage).Update();
+                        }
+                    }
+                    GAnalyticsWaiter.Instance.WaitWorkCompleted();
+                    Assert.Equal(1, settings.UpdateCount);
+                    Assert.Equal(new[] { "Update/Clicked/Show count: 1", "Update/Shown/Show count: 1" }, Hits(clientId).Split(';').OrderBy(h => h));
+                    lock (server.Received)
+                    {
+                        Assert.Contains(server.Received, r => r.Path == "/download/online_installer.exe" && r.Query == "?lang=fr");
+                    }
+                    Assert.Equal(0, shutdown.Calls);
                 }
-                GAnalyticsWaiter.Instance.WaitWorkCompleted();
-                Assert.Equal(1, settings.UpdateCount);
-                Assert.Equal("Update/Shown/Show count: 1", Hits(clientId));
+                finally
+                {
+                    server.Catalog.Updates["boom"] = newest;
+                }
             });
         }
 

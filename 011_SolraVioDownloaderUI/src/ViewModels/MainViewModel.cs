@@ -47,6 +47,7 @@ namespace SolraVio.Downloader.UI.ViewModels
         private NavigationBarViewModel _navigationBarViewModel;
         private readonly SettingsViewModel _settingsViewModel;
         private readonly GenresViewModel _genresViewModel;
+        private readonly PlaybackViewModel _playbackViewModel;
         private DelegateCommand _switchToSettingsCommand;
         private DelegateCommand _windowLoadedCommand;
         private DelegateCommand _exitCommand;
@@ -98,6 +99,11 @@ namespace SolraVio.Downloader.UI.ViewModels
             // construction.
             AnalyticsCollectorBase analyticsCollector = GAnalytics.GAnalytics.GAnalyticsAsyncCollector.Create(GAnalyticsMainPageTid, Guid.NewGuid().ToString(), CheckIsStatisticsInstalled, null, null);
             var updatePage = new UpdatePageBoom(updateStatisticsSender, _applicationSettings, analyticsCollector);
+            // The update page's button updates through the online installer, as the update window does.
+            updatePage.Updater = new OnlineInstallerUpdaterFactory(
+                new NotificationAfterInstallationDetector(new RegistrySettings("DravotoYouTubeToMP3Boom")),
+                new OnlineInstallerRunner(LanguageMapper.ResolveLanguage(System.Globalization.CultureInfo.CurrentCulture)),
+                new QuickFYBShutdown(Application.Current)).CreateInstance();
             _advertisingMainPageViewModel = new AdvertisingMainPageViewModel(new IAdvertisingPage[]{updatePage, new SocialButtonsViewModel(analyticsSender)});
             // Each UpdateAdvertising event shows the advertising pages again. The handler is
             // attached before StartUpdateCheck so an event raised by the check is not missed.
@@ -108,6 +114,7 @@ namespace SolraVio.Downloader.UI.ViewModels
 
             // Applies the saved volume to the player before any view model that reads it is built.
             applicationContext.PlaybackContext.Player.Volume = applicationContext.GlobalContext.UserSettings.VolumeLevel;
+            _playbackViewModel = new PlaybackViewModel(applicationContext);
 
             var historyViewModel = new HistoryViewModel(applicationContext, analyticsSender);
 
@@ -218,6 +225,14 @@ namespace SolraVio.Downloader.UI.ViewModels
         public GenresViewModel GenresViewModel
         {
             get { return _genresViewModel; }
+        }
+
+        /// <summary>
+        /// Gets an instance of the player bar view model.
+        /// </summary>
+        public PlaybackViewModel PlaybackViewModel
+        {
+            get { return _playbackViewModel; }
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Common.Advertising.Pages.ViewModel;
 using SolraVio.Downloader.UI.Search;
 using SolraVio.Downloader.UI.ViewModels;
 
@@ -61,6 +62,11 @@ namespace SolraVio.Downloader.UI.Views
             var search = ViewModel.WebSearchViewModel;
             search.SearchText = suggestion.Text;
             search.SearchCommand.Execute(new SearchStatisticsInfo(StartedBy.SuggestionClick, search.SearchText, ItWas.Suggestion, suggestion.HasArtistOnly));
+        }
+
+        private void OnUpdateClick(object sender, RoutedEventArgs e)
+        {
+            ((UpdatePageRealBase)((FrameworkElement)sender).DataContext).Update();
         }
 
         private void OnResultsScrollChanged(object sender, ScrollChangedEventArgs e)

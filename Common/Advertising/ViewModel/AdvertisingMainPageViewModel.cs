@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using Common.Advertising.Pages.ViewModel;
 using SolraVio.Miscellaneous.Tools;
@@ -8,7 +9,7 @@ namespace Common.Advertising.ViewModel
     /// <summary>
     /// The advertising area of the main window: shows the first of its pages that needs showing.
     /// </summary>
-    public class AdvertisingMainPageViewModel
+    public class AdvertisingMainPageViewModel : INotifyPropertyChanged
     {
         #region Fields
 
@@ -40,6 +41,23 @@ namespace Common.Advertising.ViewModel
         /// </summary>
         public event EventHandler UpdateAdvertising;
 
+        /// <summary>
+        /// Raised when the page shown changed.
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// The page shown, or null when no page needs showing.
+        /// </summary>
+        public IAdvertisingPage CurrentPage
+        {
+            get { return _currentPage; }
+        }
+
         #endregion
 
         #region Methods
@@ -63,6 +81,7 @@ namespace Common.Advertising.ViewModel
             {
                 _currentPage.Show();
             }
+            EventsHelper.Raise(PropertyChanged, this, new PropertyChangedEventArgs("CurrentPage"));
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using Common.DravotoUpdateWindow;
 using FmUpdater;
 using GAnalytics.GAnalytics;
 using GAnalytics.Parameters.Events;
@@ -32,6 +33,15 @@ namespace Common.Advertising.Pages.ViewModel
             _applicationSettings = applicationSettings;
             _analyticsCollector = analyticsCollector;
         }
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// Brings the newer version when the user asks for it.
+        /// </summary>
+        public IUpdater Updater { get; set; }
 
         #endregion
 
@@ -81,6 +91,15 @@ namespace Common.Advertising.Pages.ViewModel
         {
             _applicationSettings.UpdateCount++;
             _analyticsCollector.Send(new EventHit("Update", "Shown", "Show count: " + _applicationSettings.UpdateCount));
+        }
+
+        /// <summary>
+        /// The update button was clicked: reports it with the show count and starts the update.
+        /// </summary>
+        public void Update()
+        {
+            _statisticsSender.SendEventUpdateClickedWhenShowCount(_applicationSettings.UpdateCount);
+            Updater.Update();
         }
 
         /// <summary>
