@@ -4,7 +4,7 @@ using System.Text;
 
 namespace SolraVio.PlaylistParser
 {
-	internal class AimpplParser : BaseParser
+	public class AimpplParser : BaseParser
 	{
 		private const char AIMPPL_INFO_SEPARATOR = ':';
 		private const string AIMPPL_HEAD_NAME = "#Name";

@@ -5,7 +5,7 @@ using System.Xml;
 
 namespace SolraVio.PlaylistParser
 {
-	internal class AsxParser : BaseParser
+	public class AsxParser : BaseParser
 	{
 		public AsxParser(string filePath)
 			: base(filePath)

@@ -8,7 +8,7 @@ namespace SolraVio.PlaylistParser
 	/// <summary>
 	/// Represents Foobar2000 playlist
 	/// </summary>
-	class FplParser : BaseParser
+	public class FplParser : BaseParser
 	{
 		private static readonly byte[] FPL_HEADER = new byte[] {
 			0xe1, 0xa0, 0x9c, 0x91, 0xf8, 0x3c, 0x77, 0x42,

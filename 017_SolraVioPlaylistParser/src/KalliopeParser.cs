@@ -10,7 +10,7 @@ namespace SolraVio.PlaylistParser
 	/// <summary>
 	/// Represents Kalliope playlist
 	/// </summary>
-	class KalliopeParser : BaseParser
+	public class KalliopeParser : BaseParser
 	{
 		private const string KPL_KALLIOPE_ROOT = "xml";
 		private const string KPL_KALLIOPE_ATTR_FILENAME = "filename";
@@ -91,7 +91,7 @@ namespace SolraVio.PlaylistParser
 	/// <summary>
 	/// Represents KMPlayer playlist
 	/// </summary>
-	internal class KMPlayerParser : BaseParser
+	public class KMPlayerParser : BaseParser
 	{
 		/// <summary>
 		/// Order must match the property order of KMPlayerRecord, because SetProp uses the index

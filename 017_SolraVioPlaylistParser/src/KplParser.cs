@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace SolraVio.PlaylistParser
 {
-	internal static class KplParser
+	public static class KplParser
 	{
 		private const int PROBE_LINES_COUNT = 10;
 

@@ -13,7 +13,7 @@ namespace SolraVio.PlaylistParser
     /// M3U is FILE-specified (http://en.wikipedia.org/wiki/M3U). It means it's enought just to parse track-pathes
     /// from file (like line by line).
     /// </remarks>
-    internal class M3UParser : BaseParser
+    public class M3UParser : BaseParser
     {
         /// <summary>
         /// Compared case-insensitively against the playlist extension to choose UTF-8 over the
