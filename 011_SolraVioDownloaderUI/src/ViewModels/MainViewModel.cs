@@ -48,6 +48,9 @@ namespace SolraVio.Downloader.UI.ViewModels
         private readonly SettingsViewModel _settingsViewModel;
         private readonly GenresViewModel _genresViewModel;
         private readonly PlaybackViewModel _playbackViewModel;
+        private readonly RegistrySettings _updateSettings;
+        private readonly NotificationAfterInstallationDetector _updateDetector;
+        private readonly OnlineInstallerUpdaterFactory _onlineInstallerUpdaterFactory;
         private DelegateCommand _switchToSettingsCommand;
         private DelegateCommand _windowLoadedCommand;
         private DelegateCommand _exitCommand;
@@ -99,11 +102,16 @@ namespace SolraVio.Downloader.UI.ViewModels
             // construction.
             AnalyticsCollectorBase analyticsCollector = GAnalytics.GAnalytics.GAnalyticsAsyncCollector.Create(GAnalyticsMainPageTid, Guid.NewGuid().ToString(), CheckIsStatisticsInstalled, null, null);
             var updatePage = new UpdatePageBoom(updateStatisticsSender, _applicationSettings, analyticsCollector);
-            // The update page's button updates through the online installer, as the update window does.
-            updatePage.Updater = new OnlineInstallerUpdaterFactory(
-                new NotificationAfterInstallationDetector(new RegistrySettings("DravotoYouTubeToMP3Boom")),
+            // The update page's button and the update window update alike, through the online
+            // installer; the same registry settings instance is shared by the detector, the update
+            // window's model and its view model.
+            _updateSettings = new RegistrySettings("DravotoYouTubeToMP3Boom");
+            _updateDetector = new NotificationAfterInstallationDetector(_updateSettings);
+            _onlineInstallerUpdaterFactory = new OnlineInstallerUpdaterFactory(
+                _updateDetector,
                 new OnlineInstallerRunner(LanguageMapper.ResolveLanguage(System.Globalization.CultureInfo.CurrentCulture)),
-                new QuickFYBShutdown(Application.Current)).CreateInstance();
+                new QuickFYBShutdown(Application.Current));
+            updatePage.Updater = _onlineInstallerUpdaterFactory.CreateInstance();
             _advertisingMainPageViewModel = new AdvertisingMainPageViewModel(new IAdvertisingPage[]{updatePage, new SocialButtonsViewModel(analyticsSender)});
             // Each UpdateAdvertising event shows the advertising pages again. The handler is
             // attached before StartUpdateCheck so an event raised by the check is not missed.
@@ -473,16 +481,6 @@ namespace SolraVio.Downloader.UI.ViewModels
             // dispatcher has finished higher-priority work such as the main window's loading and
             // rendering.
             Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>{
-             // The same registry settings instance is shared by the detector, the model and the
-             // view model.
-             var settings = new RegistrySettings("DravotoYouTubeToMP3Boom");
-             var detector = new NotificationAfterInstallationDetector(settings);
-             var onlineInstallerRunner = new OnlineInstallerRunner(LanguageMapper.ResolveLanguage(System.Globalization.CultureInfo.CurrentCulture));
-             var onlineInstallerUpdaterFactory = new OnlineInstallerUpdaterFactory(
-                 detector,
-                 onlineInstallerRunner,
-                 new QuickFYBShutdown(Application.Current)
-             );
              // Uses its own tracking id and a fresh GUID. The lambda reads the statistics flag
              // each time it is called.
              AnalyticsCollectorBase updateAnalyticsCollector = GAnalytics.GAnalytics.GAnalyticsAsyncCollector.Create(
@@ -491,13 +489,13 @@ namespace SolraVio.Downloader.UI.ViewModels
              
              var updateWindowModel =
                  new UpdateWindowModel(
-                     _webSettings.Settings["Start_Product_Update"], settings, new CurrentTimeProvider(),
-                     onlineInstallerUpdaterFactory.CreateInstance(),
-                     detector,
+                     _webSettings.Settings["Start_Product_Update"], _updateSettings, new CurrentTimeProvider(),
+                     _onlineInstallerUpdaterFactory.CreateInstance(),
+                     _updateDetector,
                             _applicationSettings,
                             updateAnalyticsCollector);
 
-             var updateWindowViewModel = new UpdateWindowViewModel(settings,
+             var updateWindowViewModel = new UpdateWindowViewModel(_updateSettings,
                                     updateWindowModel, new CurrentTimeProvider());
              var updateWindowPresenter = new UpdateWindowPresenter(updateWindowViewModel);
              // Clicking the update button closes the update window.
