@@ -269,6 +269,7 @@ namespace SolraVio.Clock
                 // GetCurrentDateTime yields NTP-based time.
                 _delta = ntpTime - (_localTimerStartTime + _stopwatch.Elapsed);
                 _clockType = DeltaClockType.NtpExact;
+                _lastSynchronization = ntpTime;
                 _regUtils.SaveLastSynchronizationTime(ntpTime);
                 _regUtils.SaveDeltaTime(_delta);
                 // A server that answered from a later position swaps to the front and is persisted
@@ -324,7 +325,7 @@ namespace SolraVio.Clock
                         _regUtils.SaveLastSynchronizationTime(_lastSynchronization);
                         _regUtils.SaveDeltaTime(_delta);
                     }
-                    else if (_lastSynchronization >= analyzer.MinMonotoneIntervalTime)
+                    else if (lastSyncTime >= analyzer.MinMonotoneIntervalTime)
                     {
                         _clockType = _clockType == DeltaClockType.LocalBad ? DeltaClockType.LocalExact : DeltaClockType.NotSyncedExact;
                     }
@@ -362,7 +363,8 @@ namespace SolraVio.Clock
         }
 
         /// <summary>
-        /// Any failure, including cancel or timeout, only schedules the next try in five minutes.
+        /// Any failure, including a timeout, only schedules the next try in five minutes; a cancel
+        /// by Stop schedules nothing.
         /// </summary>
         private void TimerRefresh(object state)
         {
@@ -374,7 +376,10 @@ namespace SolraVio.Clock
             }
             catch
             {
-                _timerToRefresh.Change(RefreshTimeoutWhenOfflineMs, Timeout.Infinite);
+                if (!_cancelRefreshing.WaitOne(0))
+                {
+                    _timerToRefresh.Change(RefreshTimeoutWhenOfflineMs, Timeout.Infinite);
+                }
             }
         }
 
