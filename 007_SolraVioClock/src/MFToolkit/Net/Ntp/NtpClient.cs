@@ -28,13 +28,18 @@ namespace SolraVio.Clock.MFToolkit.Net.Ntp
         {
             try
             {
-                // Only the first resolved address is used, and the socket is IPv4 only.
+                // Only the first resolved IPv4 address is used, as the socket is IPv4 only.
                 var addressList = Dns.GetHostEntry(ntpServer).AddressList;
                 if (addressList == null || addressList.Length == 0)
                 {
                     throw new NtpClientException(NtpClientCode.CouldNotResolveIp);
                 }
-                var ipEndPoint = new IPEndPoint(addressList[0], 123);
+                var address = Array.Find(addressList, a => a.AddressFamily == AddressFamily.InterNetwork);
+                if (address == null)
+                {
+                    throw new NtpClientException(NtpClientCode.CouldNotResolveIp);
+                }
+                var ipEndPoint = new IPEndPoint(address, 123);
 
                 return GetNetworkTime(ipEndPoint, cancelEvent, timeout);
             }
