@@ -58,6 +58,8 @@ namespace SolraVio.Downloader.AudioExtractor
 
             chunks[chunksCount - 1].Size = contentStream.ContentLength - chunks[chunksCount - 1].Position;
 
+            contentStream.Close();
+
             return chunks;
         }
     }
