@@ -34,7 +34,7 @@ namespace SolraVio.Downloader.AudioExtractor
                 {
                     // clen must be present and numeric, otherwise long.Parse throws. The whole
                     // content is then fetched as one chunk without rebuilding the header.
-                    long v = long.Parse(System.Text.RegularExpressions.Regex.Match(url, @"clen=(.+?)&").Groups[1].Value);
+                    long v = long.Parse(System.Text.RegularExpressions.Regex.Match(url, @"clen=([^&]+)").Groups[1].Value);
 
                     Chunk[] chunckMap = new[] { new Chunk {
                         DestinationRelativePosition = 0,
