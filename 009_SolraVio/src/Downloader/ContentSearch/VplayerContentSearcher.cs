@@ -330,8 +330,8 @@ namespace SolraVio.Downloader.ContentSearch
 
         private string BuildKeywordByTrack(ITrack track)
         {
-            // The raw phrase is put into the URL path as is.
-            return track.ArtistName + " " + track.TrackName;
+            // The phrase is escaped before it is put into the URL path.
+            return Uri.EscapeDataString(track.ArtistName + " " + track.TrackName);
         }
 
         private string CheckForRedirection(string url)
