@@ -25,8 +25,8 @@ namespace SolraVio.Downloader.Logic.Covers
         public const int DownloadContentTimeout = ImageDownloader.DownloadContentTimeout;
 
         /// <summary>
-        /// Preferred size keys, most wanted first; a key missing from the list gets index -1 and so
-        /// wins over every listed key.
+        /// Preferred size keys, most wanted first; a key missing from the list gets index -1 and is
+        /// skipped.
         /// </summary>
         private static readonly string[] NormalImageSizesOrder = new[] { "medium", "large", "extralarge", "mega", "small" };
         /// <summary>
@@ -331,7 +331,7 @@ namespace SolraVio.Downloader.Logic.Covers
                 var size = entry.GetString("size");
                 var currentSizeIndex = Array.IndexOf(imageSizeOrder, size);
                 // The strict comparison keeps the first entry among equal ranks.
-                if (currentImageSizeOrderIndex > currentSizeIndex)
+                if (currentSizeIndex >= 0 && currentImageSizeOrderIndex > currentSizeIndex)
                 {
                     coverUrl = entry.GetString("#text");
                     currentImageSizeOrderIndex = currentSizeIndex;
