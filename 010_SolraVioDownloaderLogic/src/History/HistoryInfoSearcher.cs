@@ -84,7 +84,8 @@ namespace SolraVio.Downloader.Logic.History
 
         public void Start()
         {
-            _cancellationTokenSource = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _cancellationTokenSource = cts;
             // Set before the task is queued so Initialize rejects calls straight away.
             IsSearching = true;
             Task.Factory.StartNew(
@@ -92,7 +93,12 @@ namespace SolraVio.Downloader.Logic.History
                 {
                     try
                     {
-                        Search();
+                        Search(cts.Token);
+                        if (cts.IsCancellationRequested)
+                        {
+                            return;
+                        }
+
                         IsSearching = false;
                         NotifySearchCompleted();
                     }
@@ -100,7 +106,7 @@ namespace SolraVio.Downloader.Logic.History
                     {
                         // An exception after Stop is reported as a cancellation rather than as an
                         // error.
-                        if (_cancellationTokenSource.IsCancellationRequested)
+                        if (cts.IsCancellationRequested)
                         {
                             IsSearching = false;
                             NotifyCancelled();
@@ -112,7 +118,7 @@ namespace SolraVio.Downloader.Logic.History
                         }
                     }
                 },
-                _cancellationTokenSource.Token);
+                cts.Token);
         }
 
         /// <summary>
@@ -145,8 +151,9 @@ namespace SolraVio.Downloader.Logic.History
             EventsHelper.Raise(Completed, this, new InfoSearcherCompletedEventArgs(false));
         }
 
-        private void Search()
+        private void Search(CancellationToken token)
         {
+            var searchResult = _searchResult;
             // With an empty query, every stored track is listed and the artist is ignored.
             if (!string.IsNullOrEmpty(_query))
             {
@@ -166,6 +173,11 @@ namespace SolraVio.Downloader.Logic.History
                 // song and Queen. A track by Queen named "Love of My Life" scores 2 and is kept.
                 foreach (var track in _historyStorage.Tracks)
                 {
+                    if (token.IsCancellationRequested)
+                    {
+                        return;
+                    }
+
                     var occurences = 0;
                     foreach (var word in words)
                     {
@@ -195,7 +207,7 @@ namespace SolraVio.Downloader.Logic.History
                     if (occurences > 0)
                     {
                         // Filled from the task thread, not the thread that called Start.
-                        _searchResult.Results.Add(track);
+                        searchResult.Results.Add(track);
                     }
                 }
             }
@@ -203,7 +215,12 @@ namespace SolraVio.Downloader.Logic.History
             {
                 foreach (var track in _historyStorage.Tracks)
                 {
-                    _searchResult.Results.Add(track);
+                    if (token.IsCancellationRequested)
+                    {
+                        return;
+                    }
+
+                    searchResult.Results.Add(track);
                 }
             }
         }
