@@ -90,7 +90,7 @@ namespace SolraVio.Downloader.Logic.Models
             }
             else if(string.IsNullOrEmpty(nativeTrack.ArtistName))
             {
-                album = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == _unknowAlbumName);
+                album = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == nativeTrack.AlbumName);
             }
             else
             {
