@@ -50,6 +50,7 @@ namespace SolraVio.Downloader.Logic.Playback
 
             set
             {
+                IsCurrentTrackLast = !value;
                 if(_hasNextTrack == value)
                 {
                     return;
