@@ -507,6 +507,7 @@ namespace SolraVio.Downloader.Logic.Playback
             _skipCount++;
             if (_skipCount < MaxSkipCount)
             {
+                var track = CurrentTrack;
                 switch (_skipDirection)
                 {
                     case SkipDirection.Next:
@@ -518,7 +519,7 @@ namespace SolraVio.Downloader.Logic.Playback
                         break;
                 }
 
-                if (IsPlayed)
+                if (IsPlayed && CurrentTrack == track)
                 {
                     DoPlay();
                 }
@@ -713,6 +714,7 @@ namespace SolraVio.Downloader.Logic.Playback
                 {
                     NotifyErrorOccured(new TrackPlayerException(TrackPlayerException.ErrorKind.ContentUnavailable));
                     TrySkip();
+                    return;
                 }
 
                 NotifyOnContentFound(_contentInfos);
