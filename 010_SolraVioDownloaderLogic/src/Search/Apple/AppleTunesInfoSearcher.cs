@@ -145,9 +145,9 @@ namespace SolraVio.Downloader.Logic.Search.Apple
 
             _isSearching = true;
 
-            // Initialize must run first, or the source is null. If the token is cancelled before
-            // the task begins, DoSearch never runs and no event is raised.
-            Task.Factory.StartNew(DoSearch, _cancellationSource.Token);
+            // Initialize must run first, or the source is null. If the token is already cancelled,
+            // DoSearch raises Cancelled without reading any track.
+            Task.Factory.StartNew(DoSearch);
         }
 
         public void Stop()
@@ -206,7 +206,6 @@ namespace SolraVio.Downloader.Logic.Search.Apple
                         AppleTunesTrack track;
                         if (!_tracksProvider.GetNextTrack(out track))
                         {
-                            _cancellationSource.Dispose();
                             break;
                         }
                         _searchResult.Results.Add(track);
@@ -220,6 +219,8 @@ namespace SolraVio.Downloader.Logic.Search.Apple
                         }
                     }
                 }
+
+                _isSearching = false;
 
                 if (_cancellationSource.IsCancellationRequested)
                 {
