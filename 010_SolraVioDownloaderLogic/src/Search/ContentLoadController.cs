@@ -77,20 +77,30 @@ namespace SolraVio.Downloader.Logic.Search
             }
             if (!highestPriority)
             {
-                _tracksQueue.Add(track);
+                lock (_trackRemoveLock)
+                {
+                    _tracksQueue.Add(track);
+                }
             }
             else
             {
+                ITrack droppedTrack = null;
+                lock (_trackRemoveLock)
                 lock (_highestPriorityItemLock)
                 {
                     if (_hasHighestPriorityItem && KeepSingleHighestPriorityTrack)
                     {
                         // With a single urgent track kept, the previous urgent track still at the
-                        // head is dropped and reported as dequeued.
-                        Remove(_tracksQueue.First());
+                        // head is dropped and reported as dequeued once the locks are released.
+                        droppedTrack = _tracksQueue[0];
+                        _tracksQueue.RemoveAt(0);
                     }
                     _tracksQueue.Insert(0, track);
                     _hasHighestPriorityItem = true;
+                }
+                if (droppedTrack != null)
+                {
+                    EventsHelper.Raise(TrackDequeued, droppedTrack);
                 }
             }
             StartNextTasks();
@@ -104,6 +114,10 @@ namespace SolraVio.Downloader.Logic.Search
             }
             lock (_trackRemoveLock)
             {
+                if (_tracksQueue.Count > 0 && _tracksQueue[0] == track)
+                {
+                    _hasHighestPriorityItem = false;
+                }
                 _tracksQueue.Remove(track);
             }
             // Raised even when the track was not in the queue.
@@ -117,6 +131,7 @@ namespace SolraVio.Downloader.Logic.Search
             {
                 dequeuedTracks = _tracksQueue.ToArray();
                 _tracksQueue.Clear();
+                _hasHighestPriorityItem = false;
             }
             // Raised outside the lock, so handlers can call back into the controller.
             foreach (var dequeuedTrack in dequeuedTracks)
@@ -127,7 +142,11 @@ namespace SolraVio.Downloader.Logic.Search
 
         public void CancellAll()
         {
-            _tracksQueue.Clear();
+            lock (_trackRemoveLock)
+            {
+                _tracksQueue.Clear();
+                _hasHighestPriorityItem = false;
+            }
             lock (_startNextTaskLock)
             {
                 // Iterates a copy, because Stop may raise Cancelled and its handler removes the
