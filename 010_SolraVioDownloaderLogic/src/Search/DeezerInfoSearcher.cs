@@ -22,10 +22,10 @@ namespace SolraVio.Downloader.Logic.Search
     public class DeezerInfoSearcher : IInfoSearcher
     {
         /// <summary>
-        /// Created once per instance. After Stop, the token stays cancelled for every later search
-        /// on this same searcher.
+        /// Replaced by Initialize once Stop has cancelled it, so a later search on this same
+        /// searcher starts uncancelled.
         /// </summary>
-        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private readonly object _thisLock = new object();
 
         private const string BaseUrl = "http://api.deezer.com/2.0/";
@@ -92,6 +92,10 @@ namespace SolraVio.Downloader.Logic.Search
             _previousSearchResult = previousSearchResult as SearchResult;
             _index = _previousSearchResult == null ? 0 : _previousSearchResult.NextSearchIndex;
 
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
             _cancellationToken = _cancellationTokenSource.Token;
             _albumYears = new Dictionary<string, int>();
             _searchResult = new SearchResult();
@@ -108,6 +112,10 @@ namespace SolraVio.Downloader.Logic.Search
             _album = album;
             _artist = artist;
 
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
             _cancellationToken = _cancellationTokenSource.Token;
             _previousSearchResult = null;
             _albumYears = new Dictionary<string, int>();
@@ -215,7 +223,7 @@ namespace SolraVio.Downloader.Logic.Search
         {
             try
             {
-                string requestUrl = BaseUrl + SearchQuery + _query + SearchIndex + _index;
+                string requestUrl = BaseUrl + SearchQuery + Uri.EscapeDataString(_query) + SearchIndex + _index;
                 string response = GetResponse(requestUrl);
 
                 JSONObject wholeDataJson = new JSONObject(response);
@@ -250,7 +258,7 @@ namespace SolraVio.Downloader.Logic.Search
         {
             try
             {
-                string requestUrl = BaseUrl + SearchAlbums + _artist + " " + _album;
+                string requestUrl = BaseUrl + SearchAlbums + Uri.EscapeDataString(_artist + " " + _album);
                 string response = GetResponse(requestUrl);
 
                 JSONObject wholeDataJson = new JSONObject(response);
