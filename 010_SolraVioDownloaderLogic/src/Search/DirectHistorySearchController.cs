@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -85,15 +86,17 @@ namespace SolraVio.Downloader.Logic.Search
             IsInitializing = true;
 
             _currentSearchResult = searchResult;
+            var storedTracks = new List<ITrack>(_historyStorage.Tracks);
             // Subscribed before loading, so tracks added to history during the load are still
             // mirrored.
+            _historyStorage.Tracks.CollectionChanged -= OnHistoryStorageTracksCollectionChanged;
             _historyStorage.Tracks.CollectionChanged += OnHistoryStorageTracksCollectionChanged;
 
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    foreach (ITrack track in _historyStorage.Tracks)
+                    foreach (ITrack track in storedTracks)
                     {
                         _currentSearchResult.PrependTrack(track, true);
                     }
