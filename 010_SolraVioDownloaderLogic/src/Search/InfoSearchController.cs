@@ -487,6 +487,7 @@ namespace SolraVio.Downloader.Logic.Search
 		private void OnSearcherCompleted(object sender, InfoSearcherCompletedEventArgs eventArgs)
 		{
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			Exception exception = null;
 			lock (_thisLock)
 			{
@@ -497,6 +498,7 @@ namespace SolraVio.Downloader.Logic.Search
 				{
 					return;
 				}
+				request = context.Request;
 
 				if (context.Request is GeneralSearchRequest || context.Request is ContinueSearchRequest)
 				{
@@ -509,7 +511,7 @@ namespace SolraVio.Downloader.Logic.Search
 			}
 
 			// Raised after the slot is freed and the next queued request has started.
-			context.Request.NotifyOnCompleted(eventArgs.HasMoreResults);
+			request.NotifyOnCompleted(eventArgs.HasMoreResults);
 
 			if (exception != null)
 			{
@@ -520,6 +522,7 @@ namespace SolraVio.Downloader.Logic.Search
 		private void OnSearcherCancelled(object sender, EventArgs eventArgs)
 		{
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			Exception exception = null;
 			lock (_thisLock)
 			{
@@ -529,10 +532,11 @@ namespace SolraVio.Downloader.Logic.Search
 					return;
 				}
 
+				request = context.Request;
 				exception = FinalizeSearchRequestProcessing(context);
 			}
 
-			context.Request.NotifyOnCancelled();
+			request.NotifyOnCancelled();
 
 			if (exception != null)
 			{
@@ -543,6 +547,7 @@ namespace SolraVio.Downloader.Logic.Search
 		private void OnSearcherErrorOccurred(object sender, ErrorOccurredEventArgs args)
 		{
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			Exception exception = null;
 			lock (_thisLock)
 			{
@@ -552,10 +557,11 @@ namespace SolraVio.Downloader.Logic.Search
 					return;
 				}
 
+				request = context.Request;
 				exception = FinalizeSearchRequestProcessing(context);
 			}
 
-			context.Request.NotifyOnErrorOccurred(args.Exception);
+			request.NotifyOnErrorOccurred(args.Exception);
 
 			if (exception != null)
 			{
