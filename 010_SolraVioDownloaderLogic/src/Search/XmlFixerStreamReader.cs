@@ -162,7 +162,12 @@ namespace SolraVio.Downloader.Logic.Search
 		[SecuritySafeCritical]
 		public override String ReadLine()
 		{
-			char[] str = base.ReadLine().ToCharArray();
+			String line = base.ReadLine();
+			if (line == null)
+			{
+				return null;
+			}
+			char[] str = line.ToCharArray();
 			for (int i = 0; i < str.Length; i++)
 			{
 				FixLetter(ref str[i], true);
