@@ -95,7 +95,9 @@ namespace SolraVio.Downloader.Logic.Threading.AsyncTasks {
 
         private void DisposeResources() {
             if (Task != null) {
-                Task.Dispose();
+                if (Task.IsCompleted) {
+                    Task.Dispose();
+                }
                 Task = null;
             }
 
