@@ -15,6 +15,7 @@ using MyDownloader.Core.Extensions;
 using SolraVio.Downloader.UI.Contexts;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using System.IO;
 using Common.Tools;
 using Newtonsoft.Json;
@@ -71,7 +72,7 @@ namespace SolraVio.Downloader.UI.Contexts.Default
             AlbumCoverDownloader = new AlbumLargeCoverDownloader(new ImageSize(250, 250));
 
             // Runs on every start and recursively removes YoutubeToMp3ConverterTemp from the temp
-            // folder. A locked file makes Directory.Delete throw, and construction fails.
+            // folder. A locked file leaves the folder in place without failing construction.
             ClearCacheFolder();
         }
         private IEnumerable<IContentSearcherFactory> GetContentSearcherFactories()
@@ -128,27 +129,35 @@ namespace SolraVio.Downloader.UI.Contexts.Default
 
         /// <summary>
         /// Posts JSON such as {"url":"...","country":"...","type":"&lt;enum
-        /// name&gt;","product_name":"FYB","product_version":"..."}. Result blocks the raising
-        /// thread until the post completes, and a failed request surfaces there as an
-        /// AggregateException.
+        /// name&gt;","product_name":"FYB","product_version":"..."}. The post runs on a pool
+        /// thread, so the raising thread does not wait, and a failed request is ignored.
         /// </summary>
         private void HandleParsingIssueOccured(Uri uri, YoutubeIssueTypes youtubeIssueTypes)
         {
-            using(var client = new HttpClient())
+            Task.Run(() =>
             {
-                var parsingIssue = new YoutubeParsingIssue
+                try
                 {
-                    Url = uri.AbsoluteUri,
-                    Country = GeoIpDataGetter.Instance.CurrentCountry,
-                    Type = youtubeIssueTypes.ToString(),
-                    ProductName = "FYB",
-                    ProductVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
-                };
+                    using(var client = new HttpClient())
+                    {
+                        var parsingIssue = new YoutubeParsingIssue
+                        {
+                            Url = uri.AbsoluteUri,
+                            Country = GeoIpDataGetter.Instance.CurrentCountry,
+                            Type = youtubeIssueTypes.ToString(),
+                            ProductName = "FYB",
+                            ProductVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
+                        };
 
-                var stringContent =
-                    new StringContent(JsonConvert.SerializeObject(parsingIssue), Encoding.UTF8, "application/json");
-                var response = client.PostAsync("https://analytics.vendor.example/api/v2.0/diagnostics/youtube", stringContent).Result;
-            }
+                        var stringContent =
+                            new StringContent(JsonConvert.SerializeObject(parsingIssue), Encoding.UTF8, "application/json");
+                        var response = client.PostAsync("https://analytics.vendor.example/api/v2.0/diagnostics/youtube", stringContent).Result;
+                    }
+                }
+                catch (AggregateException)
+                {
+                }
+            });
         }
 
         private IDownloaderFactory CreateDownloaderFactory()
@@ -181,7 +190,16 @@ namespace SolraVio.Downloader.UI.Contexts.Default
             string cacheDirPath = Path.Combine(Path.GetTempPath(), "YoutubeToMp3ConverterTemp");
             if (Directory.Exists(cacheDirPath))
             {
-                Directory.Delete(cacheDirPath, true);
+                try
+                {
+                    Directory.Delete(cacheDirPath, true);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
         }
         #endregion
