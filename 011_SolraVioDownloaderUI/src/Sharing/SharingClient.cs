@@ -191,9 +191,16 @@ namespace SolraVio.Downloader.UI.Sharing
         private void OnYoutubeContentSearcherCompleted(SolraVio.Downloader.PluginCommons.IContentSearcher contentSearcher, SolraVio.Downloader.PluginCommons.ITrack track, System.Collections.Generic.IEnumerable<SolraVio.Downloader.PluginCommons.IContentInfo> contentInfos)
         {
             var contentInfo = contentInfos.FirstOrDefault() as YoutubeContentInfo;
-            // Takes the first entry of the first result and strips "/watch?v=", so
-            // "/watch?v=abc123" becomes "abc123".
-            this.videoId = contentInfo.YoutubeEntries[0].Url.Replace("/watch?v=", string.Empty);
+            if (contentInfo == null || contentInfo.YoutubeEntries == null || !contentInfo.YoutubeEntries.Any())
+            {
+                this.errorGettingLink = true;
+            }
+            else
+            {
+                // Takes the first entry of the first result and strips "/watch?v=", so
+                // "/watch?v=abc123" becomes "abc123".
+                this.videoId = contentInfo.YoutubeEntries[0].Url.Replace("/watch?v=", string.Empty);
+            }
 
             this.DeattachFromYoutubeContentSearcher();
         }
