@@ -200,6 +200,7 @@ namespace SolraVio.Downloader.UI.Tools
                     // pending cancellation.
                     IsDownloading = false;
                     IsCancellation = false;
+                    IsPausing = false;
                     IsPaused = false;
                 }
             }
