@@ -634,6 +634,12 @@ namespace SolraVio.Downloader.UI.ViewModels
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     // A reset rebuilds the list from the album's current tracks.
+                    foreach (TrackViewModel oldViewModel in Tracks.ToList())
+                    {
+                        oldViewModel.Track.PropertyChanged -= OnTrackPropertyChanged;
+                        oldViewModel.TrackDownloadViewModel.PropertyChanged -= OnTrackDownloadViewModelPropertyChanged;
+                    }
+                    RelevantTracksCount = 0;
                     Tracks.SyncClear(UiThreadDispatcher);
                     FillTracks();
                     break;
