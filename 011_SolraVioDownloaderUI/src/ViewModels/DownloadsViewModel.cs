@@ -403,11 +403,11 @@ namespace SolraVio.Downloader.UI.ViewModels
 				else if (e.PropertyName == "Left")
 				{
 				    // TimeSpan.MaxValue stands for an unknown time left, which is shown as an
-				    // empty string. "%m" is only the minutes component, so hours are dropped: 1 h
-				    // 5 min 30 s shows "5 min 30 sec".
+				    // empty string. Minutes are whole total minutes, so hours fold into them: 1 h
+				    // 5 min 30 s shows "65 min 30 sec".
 				    if (_downloadManager.Left != TimeSpan.MaxValue)
 				    {
-				        Left = String.Format("{0:%m} min {0:%s} sec", _downloadManager.Left);
+				        Left = String.Format("{0} min {1:%s} sec", (long)_downloadManager.Left.TotalMinutes, _downloadManager.Left);
 				    }
 				    else
 				    {
