@@ -100,10 +100,18 @@ namespace SolraVio.Downloader.UI.ViewModels {
                 .Where(x => !_readyToLoadCoverArtists.Contains(x))
                 .Take(needItemsCount);
             foreach (Artist artist in artists) {
-                if (artist.Cover != null) {
+                if (artist.Cover != null && !TopArtists.Contains(artist)) {
                     TopArtists.Add(artist);
                 }
                 _readyToLoadCoverArtists.Add(artist);
+            }
+            foreach (Artist artist in _readyToLoadCoverArtists) {
+                if (TopArtists.Count >= _currentItemsCountRestriction) {
+                    break;
+                }
+                if (artist.Cover != null && !TopArtists.Contains(artist)) {
+                    TopArtists.Add(artist);
+                }
             }
 
             UpdateHasMoreItems();
