@@ -54,15 +54,17 @@ namespace SolraVio.Downloader.UI.ViewModels {
                 throw new NullReferenceException("searchResult.Albums is null");
             }
 
-            _albumViewModels = new ObservableCollection<AlbumViewModel>();
-            foreach (Album album in _searchResult.Albums) {
-                AlbumViewModel albumViewModel = new AlbumViewModel(applicationContext, album, _historyViewModel, _analyticsSender, false);
-                Albums.Add(albumViewModel);
-            }
-     
             // A null list becomes an empty one, so added albums always receive a non-null
             // highlight list.
             _wordsToHighlight = wordsToHighlight ?? new ObservableCollection<String>();
+
+            _albumViewModels = new ObservableCollection<AlbumViewModel>();
+            foreach (Album album in _searchResult.Albums) {
+                AlbumViewModel albumViewModel = new AlbumViewModel(applicationContext, album, _historyViewModel, _analyticsSender, false);
+                albumViewModel.WordsToHighlight = _wordsToHighlight;
+                albumViewModel.PropertyChanged += OnAlbumViewModelPropertyChanged;
+                Albums.Add(albumViewModel);
+            }
 
             _isHistorySearch = isHistorySearch;
             // The subscription comes after the initial fill, so albums already present are not
