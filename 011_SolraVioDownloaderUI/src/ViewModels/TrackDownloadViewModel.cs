@@ -850,6 +850,7 @@ namespace SolraVio.Downloader.UI.ViewModels
                 // A null sequence and an empty one both mean no source was found.
                 if (contentInfos == null || contentInfos.FirstOrDefault() == null)
                 {
+                    IsSearching = false;
                     IsContentUnavailable = true;
 
                     if (IsPausing)
@@ -876,12 +877,14 @@ namespace SolraVio.Downloader.UI.ViewModels
                 if (IsPausing)
                 {
                     IsPaused = true;
+                    IsSearching = false;
                     IsPausing = false;
                     return;
                 }
 
                 if (IsCancellation)
                 {
+                    IsSearching = false;
                     IsCancellation = false;
                     return;
                 }
