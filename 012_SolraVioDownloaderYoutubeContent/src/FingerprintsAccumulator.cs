@@ -59,6 +59,8 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 						if (_fingerprintComparer.Compare(entryInfo.Fingerprint, _entryInfos[info.SimilarEntryIndices[similarEntryIndex]].Fingerprint) < _differenceThreshold)
 						{
 							info.Entry.ContentSelectorInfo = ContentSelectorInfo.Youtube3x3;
+							foreach (var earlierInfo in _entryInfos)
+								earlierInfo.SimilarEntryIndices.Remove(thisEntryIndex);
 							return info.Entry;
 						}
 					}
