@@ -141,7 +141,17 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 			{
 				var jsonObject = inputArray.Get(i) as JSONObject;
 
-				if (string.IsNullOrEmpty(jsonObject.GetString("previewUrl")))
+				string previewUrl;
+				try
+				{
+					previewUrl = jsonObject.GetString("previewUrl");
+				}
+				catch (Exception)
+				{
+					previewUrl = null;
+				}
+
+				if (string.IsNullOrEmpty(previewUrl))
 				{
 					continue;
 				}
