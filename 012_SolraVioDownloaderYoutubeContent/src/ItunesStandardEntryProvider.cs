@@ -143,7 +143,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 
 			// The match is case-insensitive and runs from the first marker to the end of the
 			// artist, so everything after it moves into the title.
-			MatchCollection matchCollection = Regex.Matches(artistName, @"(f/|ft|f\.|&|/).*", RegexOptions.IgnoreCase);
+			MatchCollection matchCollection = Regex.Matches(artistName, @"(f/|\bft\b|f\.|&|/).*", RegexOptions.IgnoreCase);
 			if (matchCollection.Count == 1)
 			{
 				var groupValue = matchCollection[0].ToString();
