@@ -43,8 +43,8 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 		public static YoutubeContentDownloadContext Create(Type mp4AudioExtractorType = null, Type selectorType = null, bool convertToWav = true, int tasksCount = 16)
 		{
 			var context = new YoutubeContentDownloadContext();
-			// Starts true for every context. The downloader may switch it off for a result, and
-			// the change persists on this shared context.
+			// Starts true for every context. The downloader may switch conversion off for a
+			// single download.
 			context.ConvertToMp3 = true;
 			context.DownloadProcessingContext = new ProcessingContext();
 			context.ChunksDownloader = new FastChunksDownloader(context.DownloadProcessingContext, tasksCount);

@@ -203,11 +203,12 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 				{	        
 					_result = _downloadContext.Selector.Select(_contentInfo.StandardEntry, _contentInfo.YoutubeEntries);
 
-					// A playback URL containing "range=0-" turns MP3 conversion off on the shared
-					// context. The track is then moved as-is with its own extension.
+					// A playback URL containing "range=0-" turns MP3 conversion off for this
+					// download. The track is then moved as-is with its own extension.
+					var convertToMp3 = _downloadContext.ConvertToMp3;
 					if (_result.PlaybackUrl.Contains("range=0-"))
 					{
-						_downloadContext.ConvertToMp3 = false;
+						convertToMp3 = false;
 					}
 
 					var directory = Path.GetDirectoryName(_downloadInfo.TargetPath);
@@ -218,7 +219,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 					}
 
 
-					if (_downloadContext.ConvertToMp3)
+					if (convertToMp3)
 					{
 						if (_result != null)
 						{
@@ -308,7 +309,10 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 					encoder.LAME_CustomOptions = EncoderLameCustomOptions;
 					encoder.InputFile = null; // STDIN
 					encoder.OutputFile = destinationPath;
-					encoder.Start(null, IntPtr.Zero, false);
+					if (!encoder.Start(null, IntPtr.Zero, false))
+					{
+						throw new Exception("LAME encoder could not be started: " + Bass.BASS_ErrorGetCode());
+					}
 					var totalLength = Bass.BASS_ChannelGetLength(stream);
 					long bytesProcessed = 0;
 
