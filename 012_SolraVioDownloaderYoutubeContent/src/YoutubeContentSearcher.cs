@@ -55,7 +55,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
             IsSearching = true;
             _track = track;
 
-            Task.Factory.StartNew(ObtainContentInfo, _cancellationTokenSource.Token);
+            Task.Factory.StartNew(ObtainContentInfo);
         }
 
         void ObtainContentInfo()
@@ -72,7 +72,13 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
                     ObtainYoutubeContentInfoFromITrack(_track) :
                     ObtainYoutubeContentInfoFromIYoutubeUrlTrack(youtubeUrlTrack);
 
+                var cancelled = _cancellationTokenSource.IsCancellationRequested;
                 IsSearching = false;
+                if (cancelled)
+                {
+                    NotifyCancelled(this);
+                    return;
+                }
                 NotifySearchCompleted(_track, resultContentInfo);
             }
             catch (Exception exception)
