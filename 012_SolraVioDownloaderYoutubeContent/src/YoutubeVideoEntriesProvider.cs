@@ -104,6 +104,10 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
                 .Groups[1]
                 .Value;
             dynamic jsonObj = JsonConvert.DeserializeObject<dynamic>(jsonString);
+            if (jsonObj == null)
+            {
+                return new YoutubeVideoEntry[0];
+            }
 
             int searchResultIndex = 0;
 
@@ -117,7 +121,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
                     continue;
                 }
 
-                var title = videoRenderer?["title"]?["runs"]?[0]?["text"]?.ToString();
+                var title = videoRenderer?["title"]?["runs"]?[0]?["text"]?.ToString() ?? string.Empty;
 
                 if ( videosEntries.All(x => x.Url != title) )
                 {
