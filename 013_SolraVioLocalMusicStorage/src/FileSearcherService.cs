@@ -312,6 +312,8 @@ namespace SolraVio.LocalMusicStorage
             try
             {
                 this._simpleSearcher.CheckModify();
+                // No lock here: Stop holds the lock while joining this thread.
+                this._serviceIsRun = false;
                 // The event fires on the worker thread with a null sender, and only when
                 // CheckModify finishes without an exception. An abort is logged instead.
                 if (UpdateCompletedEvent != null)
