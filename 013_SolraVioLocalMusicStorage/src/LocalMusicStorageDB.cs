@@ -727,8 +727,8 @@ namespace SolraVio.LocalMusicStorage
                     using (DbDataReader dreader = command.ExecuteReader())
                     {
                         // Rows arrive sorted by artist score first, then title score. The loop
-                        // stops at the first row whose mean artist/title score is under
-                        // MinFuzzyCompareRank, so no later row is examined.
+                        // skips every row whose mean artist/title score is under
+                        // MinFuzzyCompareRank.
                         while (dreader.Read())
                         {
                             double artrank = dreader.GetDouble(3);
@@ -737,7 +737,7 @@ namespace SolraVio.LocalMusicStorage
                             // the cutoff.
                             double primary = (artrank + titrank) / 2;
                             if (primary < MinFuzzyCompareRank)
-                                break;
+                                continue;
 
                             TimeSpan d = new TimeSpan(dreader.GetInt64(1));
                             double total = duration.TotalSeconds;
