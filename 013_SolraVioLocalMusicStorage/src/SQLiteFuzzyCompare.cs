@@ -25,7 +25,7 @@ namespace SolraVio.LocalMusicStorage
             if (orgString.Length == 0)
                 return 1.0;
 
-            if (selectString.Length < MinStrLen || orgString.Length < MinStrLen)
+            if (selectString == null || selectString.Length < MinStrLen || orgString.Length < MinStrLen)
                 return 0.0;
 
             double result = Metric.GetSimilarity(selectString, orgString);
