@@ -21,6 +21,9 @@ namespace SolraVio.LocalMusicStorage
             if (orgString.Length == 0)
                 return 1.0;
 
+            if (selectString == null)
+                return 0.0;
+
             selectString = selectString.Trim();
 
             // Rows at most half the original length plus one score 0. For example, an 8-character
