@@ -49,6 +49,7 @@ namespace SolraVio.Playback.Universal
                     if(_bassPlayerWrapper != null)
                     {
                         _bassPlayerWrapper.Dispose();
+                        _bassPlayerWrapper = null;
                     }
 
                     string urlToPlay = String.Empty;
@@ -86,9 +87,10 @@ namespace SolraVio.Playback.Universal
             }
             catch
             {
-                // Any exception from link resolution or wrapper creation is swallowed here and
-                // only leaves the player uninitialized.
+                // Any exception from link resolution or wrapper creation leaves the player
+                // uninitialized and is reported as a track that could not be loaded.
                 IsInitialized = false;
+                NotifyOnError(new TrackPlayerErrorEventArgs(TrackPlayerErrorEventArgs.ErrorKind.TrackNotLoaded));
             }
 
             IsInitialization = false;
