@@ -407,10 +407,10 @@ namespace SolraVio.Playback.Web {
             }
             catch (PlayerErrorException e) {
                 // An authentication failure outside login mode triggers one retry with forced
-                // sign-in. During that retry Authorize sets _authMode, so a second failure goes to
+                // sign-in. During that retry forceAuthorize is set, so a second failure goes to
                 // ProcessError instead of recursing again. The retry returns early, and its own
                 // pass clears IsInitialization.
-                if (e.Error == WebPlayerErrorKind.AuthenticationError && !_authMode) {
+                if (e.Error == WebPlayerErrorKind.AuthenticationError && !_authMode && !forceAuthorize) {
                     Load(isReset, forceAuthorize: true, skipFindingTracks: true);
                     return;
                 }
