@@ -45,7 +45,7 @@ namespace SolraVio.PlaylistParser
             // Matches a run of non-whitespace ending in one of the listed audio extensions; the
             // lookahead plus the \2 backreference require the same extension to follow the dot, so
             // "song.mp3" matches but a path with spaces only matches its last space-free run.
-            _likeAnAudioFile = new Regex(@"([^\s]+(?=\.(mp3|aac|wma|ogg|m4a|mp4|wav|aiff|m4b|mp2|mp1|ape|mpc|m4r|spx|flac))\.\2)");
+            _likeAnAudioFile = new Regex(@"([^\s]+(?=\.(mp3|aac|wma|ogg|m4a|mp4|wav|aiff|m4b|mp2|mp1|ape|mpc|m4r|spx|flac))\.\2)", RegexOptions.IgnoreCase);
             // Captures the last backslash segment, so it only finds a file name when the line uses
             // backslashes; a line with forward slashes alone yields no match.
             _fileNameInPath = new Regex (@"\\[^\\]+$");
