@@ -120,7 +120,11 @@ namespace SolraVio.PlaylistParser
 		[SecuritySafeCritical]
 		public override string ReadLine()
 		{
-			char[] str = base.ReadLine().ToCharArray();
+			string line = base.ReadLine();
+			if (line == null) {
+				return null;
+			}
+			char[] str = line.ToCharArray();
 			for (int i = 0; i < str.Length; i++) {
 				FixLetter(ref str[i], true);
 			}
