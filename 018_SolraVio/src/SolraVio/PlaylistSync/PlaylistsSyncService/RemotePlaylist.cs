@@ -317,9 +317,9 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
 
                 CheckResponse(response);
 
-                // The Select is deferred; with caching on, AddRange runs it once, but the returned
-                // sequence builds new RemoteTrack objects each time it is enumerated.
-                tracks = response.Entry.Select(item => new RemoteTrack(item) {Playlist = this});
+                // The Select is run once into a list, so with caching on the returned tracks are
+                // the same objects as the cached ones.
+                tracks = response.Entry.Select(item => new RemoteTrack(item) {Playlist = this}).ToList();
 
                 if (IsCacheEnabled)
                 {
