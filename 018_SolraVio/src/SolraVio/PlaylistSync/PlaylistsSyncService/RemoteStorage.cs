@@ -60,7 +60,7 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
             get
             {
                 //If cached items exists we can get count without querying the service
-                if (_cachedItems == null)
+                if (GetCachedItems() == null)
                 {
                     CheckIsServiceAvailable();
                     SyncPlaylistMySql.WCFService.Entities.ResponseMessageUser response =
@@ -194,13 +194,12 @@ namespace SolraVio.PlaylistSync.PlaylistsSyncService
                 CheckIsServiceAvailable();
                 SyncPlaylistMySql.WCFService.Entities.ResponseMessagePlaylistList response = ServiceProvider.Service.GetPlaylists(ServiceProvider.Token);
                 CheckResponse(response);
-                // Deferred Select: it is run once by AddRange when locked, but when unlocked every
-                // enumeration of the result creates new RemotePlaylist objects.
+                // The playlists are created once; when locked the same objects are also cached.
                 playlists = response.Entry.Select(item => new RemotePlaylist(item, false)
                 {
                     Storage = this, 
                     IsCacheEnabled = ((_cachedItems != null) ? true : false)
-                });
+                }).ToList();
                 if (_cachedItems != null)
                 {
                     _cachedItems.AddRange(playlists);
