@@ -45,15 +45,18 @@ namespace SolraVio.PlaylistSync.SyncLogic.Actions
             lock (_thisLock) {
                 // Merging runs first, so the action may be dropped or may remove earlier entries
                 // before the order check below.
+                var actionsBeforeMerge = new List<IAction> (_actions);
                 var mergeAction = MergeAction (action);
                 if (mergeAction == null) {
                     return;
                 }
 
                 var lastExistAction = _actions.LastOrDefault ();
-                // Time stamps must strictly increase; an equal stamp is rejected too, and by then
-                // the merge may already have removed entries.
+                // Time stamps must strictly increase; an equal stamp is rejected too, and any
+                // entries the merge removed are restored before the rejection.
                 if (lastExistAction != null && lastExistAction.TimeStamp >= mergeAction.TimeStamp) {
+                    _actions.Clear ();
+                    _actions.AddRange (actionsBeforeMerge);
                     throw new ArgumentException ("Action time stamp is earlier than timestamp of last action in list");
                 }
 
