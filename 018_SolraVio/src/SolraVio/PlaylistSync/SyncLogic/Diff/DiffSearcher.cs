@@ -34,6 +34,11 @@ namespace SolraVio.PlaylistSync.SyncLogic.Diff
 
                 try {
                     var destinationPlaylist = destinationStorage.GetItem (actualSourcePlaylist.Id);
+                    if (destinationPlaylist == null) {
+                        // Missing from the destination: its tracks were already added along with
+                        // its AddAction in GetStorageContentActions.
+                        continue;
+                    }
                     var playlistActions = GetPlaylistContentActions (destinationPlaylist, actualSourcePlaylist);
                     result.AddRange (playlistActions);
                 }
@@ -139,9 +144,10 @@ namespace SolraVio.PlaylistSync.SyncLogic.Diff
                     }
 
                     var timeStamp = GetLastModificationTime (sourcePlaylist);
-                    // destinationPlaylist may be null here, as only content lookup is guarded
-                    // against null; any add or delete then throws NullReferenceException.
-                    var addAction = new AddAction (destinationPlaylist.Id, sourceTrack.Id, timeStamp);
+                    // destinationPlaylist may be null here; the source playlist Id, which the
+                    // destination shares, is then used for the add.
+                    var addAction = new AddAction (destinationPlaylist != null ? destinationPlaylist.Id : sourcePlaylist.Id,
+                                                   sourceTrack.Id, timeStamp);
                     result.Add (addAction);
                 }
             }
@@ -211,7 +217,7 @@ namespace SolraVio.PlaylistSync.SyncLogic.Diff
                         throw new DiffSearcherException (DiffSearcherCode.StoragesContentWasNotSynced);
                     }
 
-                    if (sourceTrack.Id == newOrderDestinationPlaylistTracks[i].Id) {
+                    if (!find && i >= currentIndex && sourceTrack.Id == newOrderDestinationPlaylistTracks[i].Id) {
                         if (currentIndex != i) {
                             // With currentIndex past the end the track cannot be placed; the loop
                             // stops, find stays false, and the exception follows.
