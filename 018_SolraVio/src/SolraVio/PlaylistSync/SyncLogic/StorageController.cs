@@ -260,6 +260,15 @@ namespace SolraVio.PlaylistSync.SyncLogic
                     // New playlists are attached so that their tracks and renames are logged too.
                     AttachToPlaylist(playlist);
                 }
+                else if (e.Action == NotifyCollectionChangedAction.Replace)
+                {
+                    Playlist oldPlaylist = e.OldItems != null ? e.OldItems[0] as Playlist : null;
+                    if (oldPlaylist != null)
+                    {
+                        DeAttachFromPlaylist(oldPlaylist);
+                    }
+                    AttachToPlaylist(playlist);
+                }
             }
         }
 
