@@ -220,9 +220,9 @@ namespace SolraVio.Downloader.ContentSearch
 
         private string BuildKeywordByTrack(ITrack track)
         {
-            // Builds a query such as "Artist Title"; it is inserted into the search URLs by
-            // string.Format as-is, without URL encoding.
-            return track.ArtistName + " " + track.TrackName;
+            // Builds a query such as "Artist Title"; it is escaped before string.Format puts it
+            // into the search URLs.
+            return Uri.EscapeDataString(track.ArtistName + " " + track.TrackName);
         }
     }
 }
