@@ -190,10 +190,10 @@ namespace SolraVio.Downloader.UI.ViewModels
             _sharingClient.ErrorOccurred += OnSharingClientErrorOccurred;
 
 
-            // Uses the first YouTube content info only. Without one, the link is requested with a
-            // null url.
+            // Uses the first YouTube content info only. Without one, or without entries, the link
+            // is requested with a null url.
             YoutubeContentInfo youtubeInfo = _track.ContentInfos.FirstOrDefault(x => x is YoutubeContentInfo) as YoutubeContentInfo;
-            if (youtubeInfo == null)
+            if (youtubeInfo == null || youtubeInfo.YoutubeEntries == null || youtubeInfo.YoutubeEntries.Length == 0)
             {
                 _sharingClient.UpdateSharingLink(_track, null);
                 return;
