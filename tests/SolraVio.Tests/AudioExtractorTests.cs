@@ -81,6 +81,18 @@ namespace SolraVio.Tests
             }
         }
 
+        [Fact]
+        public void Extract_FullRangeUrlEndingWithClen_CopiesThatLengthAsOneChunk()
+        {
+            var server = WebServer.Shared;
+            var source = server.MediaFile(server.Catalog.FindVideo("NvLpaperSat"));
+            var downloader = new LocalFile();
+
+            new RemoteMp4AudioExtractor(new WebSource("http://r1.example/videoplayback?range=0-&clen=100"), downloader).Extract(source, new MemoryStream());
+
+            Assert.Equal(100, Assert.Single(Assert.Single(downloader.Maps)).Size);
+        }
+
         #endregion
 
         #region Web stream and parser
@@ -169,6 +181,24 @@ namespace SolraVio.Tests
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
                 return output;
+            }
+        }
+
+        /// <summary>
+        /// Gives a web stream of the given address, as the YouTube source stream provider does.
+        /// </summary>
+        private class WebSource : ISourceStreamProvider
+        {
+            private readonly string _url;
+
+            public WebSource(string url)
+            {
+                _url = url;
+            }
+
+            public Stream Create(string sourceUri)
+            {
+                return new WebFileStream(_url, null, 4096);
             }
         }
 

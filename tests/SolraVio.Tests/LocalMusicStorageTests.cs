@@ -83,6 +83,40 @@ namespace SolraVio.Tests
             }
         }
 
+        [Fact]
+        public void GetTracksRescansAfterAFinishedScanWhenAFileIsMissing()
+        {
+            string exact = Path.Combine(_music, "exact.mp3");
+            PlaylistParserTests.MakeMp3(exact, "Queen", "A Night at the Opera", "Bohemian Rhapsody", 3);
+            using (var service = CreateService())
+            {
+                Scan(service);
+                File.Delete(exact);
+                using (var done = new ManualResetEventSlim())
+                {
+                    EventHandler handler = (sender, e) => done.Set();
+                    service.UpdateCompletedEvent += handler;
+                    Assert.Single(service.GetTracks("Queen", "", "Bohemian Rhapsody", TimeSpan.FromSeconds(3)));
+                    Assert.True(done.Wait(60000));
+                    service.UpdateCompletedEvent -= handler;
+                }
+                Assert.Empty(service.GetTracks("Queen", "", "Bohemian Rhapsody", TimeSpan.FromSeconds(3)));
+            }
+        }
+
+        [Fact]
+        public void GetTracksFindsANearArtistBehindAnExactArtistWithAnotherTitle()
+        {
+            string near = Path.Combine(_music, "near.mp3");
+            PlaylistParserTests.MakeMp3(Path.Combine(_music, "other.mp3"), "Queen", "Jazz", "Dancing Days", 3);
+            PlaylistParserTests.MakeMp3(near, "Queens", "Opera", "Bohemian Rhapsody", 3);
+            using (var service = CreateService())
+            {
+                Scan(service);
+                Assert.Equal(new[] { near }, service.GetTracks("Queen", "", "Bohemian Rhapsody", TimeSpan.FromSeconds(3)).Select(x => x.Path));
+            }
+        }
+
         private static ITrackToken SearchOne(LocalMusicSearcher searcher, Track track)
         {
             List<ITrackToken> found = null;

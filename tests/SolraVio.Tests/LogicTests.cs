@@ -126,6 +126,35 @@ namespace SolraVio.Tests
         }
 
         [Fact]
+        public void EveryQueuedRequestIsToldOfItsOwnCompletion()
+        {
+            var server = WebServer.Shared;
+            var controller = new InfoSearchController(new InfoSearcherFactoryWeb());
+            controller.Initialize(new SearchResult());
+            controller.IsEnabled = false;
+            var requests = Enumerable.Range(0, 6).Select(i => new AlbumSearchRequest { Artist = "The Granite Owls", Album = "Stone Choir", Tracks = new ITrack[0] }).ToList();
+            var completed = new List<SearchRequest>();
+            var allDone = new CountdownEvent(requests.Count);
+            foreach (var request in requests)
+            {
+                request.Completed += (r, more) =>
+                {
+                    lock (completed)
+                    {
+                        completed.Add(r);
+                    }
+                    allDone.Signal();
+                };
+                controller.Enqueue(request);
+            }
+
+            controller.IsEnabled = true;
+
+            Assert.True(allDone.Wait(Timeout));
+            Assert.Equal(requests.Count, completed.Distinct().Count());
+        }
+
+        [Fact]
         public void AppleTunesSearchesSongsByText()
         {
             var server = WebServer.Shared;
@@ -146,6 +175,12 @@ namespace SolraVio.Tests
             Assert.Equal(new[] { "Paper Satellites", "Glass Harbor", "Neon Rain", "Static Bloom" }, result.Results.Select(t => t.TrackName));
             Assert.Equal("Daybreak Static", result.Results[3].AlbumName);
             Assert.Equal(2014, result.Results[3].AlbumYear);
+
+            done.Reset();
+            var second = searcher.Initialize("Marta Velle");
+            searcher.Start();
+            Assert.True(done.WaitOne(Timeout));
+            Assert.Equal("Late Tram", Assert.Single(second.Results).TrackName);
         }
 
         [Fact]
@@ -174,6 +209,11 @@ namespace SolraVio.Tests
 
             Assert.Equal(new[] { "Paper Satellites", "Glass Harbor", "Neon Rain", "Static Bloom" }, textResult.Results.Select(t => t.TrackName));
             Assert.Equal(new int?[] { 2011, 2011, 2011, 2014 }, textResult.Results.Select(t => t.AlbumYear));
+
+            byText.Stop();
+            var ampersandResult = byText.Initialize("Nova Lights & Neon Rain");
+            RunSearcher(byText);
+            Assert.Equal("Neon Rain", Assert.Single(ampersandResult.Results).TrackName);
 
             var byAlbum = new DeezerInfoSearcher();
             var albumResult = byAlbum.Initialize("Marta Velle", "Blue Hours", new ITrack[0]);
@@ -354,6 +394,28 @@ namespace SolraVio.Tests
             File.WriteAllText(Path.Combine(folder, "late.mp3"), "x");
             reloaded.Add(new NativeTrack { ArtistName = "Marta Velle", AlbumName = "Blue Hours", TrackName = "Late Tram" }, null, Path.Combine(folder, "late.mp3"));
             Assert.Equal(new[] { "Blue Hours", "Midnight Circuit" }, mirror.Albums.Select(a => a.Name));
+        }
+
+        [Fact]
+        public void HistorySearchStoppedWhileRunningAddsNoMoreAndDoesNotComplete()
+        {
+            var storage = new HistoryStorage();
+            storage.Tracks.Add(new NativeTrack { ArtistName = "Nova Lights", TrackName = "Neon Rain" });
+            storage.Tracks.Add(new NativeTrack { ArtistName = "Nova Lights", TrackName = "Glass Harbor" });
+            var searcher = new HistoryInfoSearcher(storage);
+            var result = searcher.Initialize("", null);
+            var cancelled = new ManualResetEvent(false);
+            var completed = false;
+            searcher.Cancelled += (s, e) => cancelled.Set();
+            searcher.Completed += (s, e) => completed = true;
+            result.Results.CollectionChanged += (s, e) => searcher.Stop();
+
+            searcher.Start();
+
+            Assert.True(cancelled.WaitOne(Timeout));
+            Thread.Sleep(500);
+            Assert.Single(result.Results);
+            Assert.False(completed);
         }
 
         [Fact]

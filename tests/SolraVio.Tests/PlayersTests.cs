@@ -101,6 +101,21 @@ namespace SolraVio.Tests
             Assert.True(player.IsFinished);
         }
 
+        [Fact]
+        public void UniversalPlayer_TokenWhoseLinkCannotBeResolved_ReportsTrackNotLoaded()
+        {
+            var player = new UniversalPlayer(new HybridYoutubeParser());
+            TrackPlayerErrorEventArgs error = null;
+            player.ErrorOccured += (sender, e) => error = (TrackPlayerErrorEventArgs)e;
+            player.Initialize(new TrackToken { Url = _file, ContentProviderId = "local" });
+            player.Initialize(new TrackToken { Url = null, ContentProviderId = "youtube.com" });
+
+            Assert.False(player.IsInitialized);
+            Assert.Equal(TrackPlayerErrorEventArgs.ErrorKind.TrackNotLoaded, error.Error);
+            player.Stop();
+            player.Reset();
+        }
+
         #endregion
 
         #region AwesomiumUtils

@@ -98,6 +98,14 @@ namespace SolraVio.Tests
         }
 
         [Fact]
+        public void M3UTakesUpperCaseExtensions()
+        {
+            var parser = new M3UParser(Write("upper.m3u", "Loud - Song.MP3\n", Encoding.ASCII));
+            Assert.Equal(PlaylistParserStatus.Succeeded, Run(parser));
+            AssertTrack(parser.Tracks.Single(), "Loud - Song.MP3", "Loud", "Song", "", 0);
+        }
+
+        [Fact]
         public void AsxGivesTracks()
         {
             string absolute = Path.Combine(_dir, "B - b.mp3");

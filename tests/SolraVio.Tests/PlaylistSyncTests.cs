@@ -288,6 +288,37 @@ namespace SolraVio.Tests
         }
 
         [Fact]
+        public void LockedStorageCountsAndCachesWhatTheServiceHolds()
+        {
+            var service = new SyncPlaylistService();
+            var manager = LogIn(service, CreateAccount(service));
+            var sync = new PlaylistSyncService(new ConnectionProvider(service), manager);
+            var storage = sync.RemotePlaylistStorage;
+            Locked(storage, () => AddRemote(sync, "P", "a", "b"));
+
+            Locked(storage, () =>
+            {
+                Assert.Equal(1, storage.Count);
+                var playlist = storage.GetItems().Single();
+                playlist.Remove(playlist.GetItems().First(x => x.Name == "a"));
+                Assert.Equal(new[] { "b" }, playlist.GetItems().Select(x => x.Name));
+            });
+        }
+
+        [Fact]
+        public void ActionLogKeepsItsEntriesWhenAnOlderActionIsRefused()
+        {
+            var playlist = Guid.NewGuid();
+            var time = new DateTime(2020, 5, 1, 10, 0, 0);
+            var log = new ActionLog();
+            log.AppendAction(new RenamePlaylistAction(playlist, "a", time));
+            log.AppendAction(new DeleteAction(Guid.NewGuid(), Guid.NewGuid(), time.AddSeconds(2)));
+
+            Assert.Throws<ArgumentException>(() => log.AppendAction(new RenamePlaylistAction(playlist, "b", time.AddSeconds(1))));
+            Assert.Equal(2, log.Actions.Count());
+        }
+
+        [Fact]
         public void ActionLogKeepsPendingActionsInItsFile()
         {
             var path = Path.Combine(Path.GetTempPath(), "actionlog-" + Guid.NewGuid().ToString("N") + ".xml");

@@ -404,6 +404,19 @@ namespace SolraVio.Tests
         #region History
 
         [Fact]
+        public void ADownloadWhoseSearchFindsNothingEndsNotFoundAndNotSearching()
+        {
+            // Without the YouTube searcher, the Last.fm searcher completes a plain track with no content.
+            _context.GlobalContext.SystemSettings.IsYoutubeContentEnabled = false;
+            var download = new TrackDownloadViewModel(_context, new Track(new NativeTrack { ArtistName = "Nobody Known", AlbumName = "Nowhere", TrackName = "Unheard Song", Duration = TimeSpan.FromSeconds(5) }),
+                new HistoryViewModel(_context, _analytics), _analytics);
+
+            download.StartDownload.Execute(_folder);
+
+            WaitFor(() => download.IsContentUnavailable && !download.IsSearching);
+        }
+
+        [Fact]
         public void TheHistoryListsDownloadsNewestFirstUpToItsLimitAndClearingKeepsRunningOnes()
         {
             var history = new HistoryViewModel(_context, _analytics);

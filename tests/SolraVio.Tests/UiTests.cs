@@ -237,5 +237,32 @@ namespace SolraVio.Tests
 
             Assert.Same(error, reported);
         }
+
+        [Fact]
+        public void UrgentTrackAfterClearingTheQueueIsQueued()
+        {
+            var controller = new ContentLoadController(new ContentSearcherDelegatedFactory(() => null), 1) { KeepSingleHighestPriorityTrack = true };
+            var first = new SolraVio.Downloader.InfoSearch.Models.Track { ArtistName = "Nova Lights", TrackName = "River" };
+            var second = new SolraVio.Downloader.InfoSearch.Models.Track { ArtistName = "Nova Lights", TrackName = "Neon Rain" };
+            controller.Enqueue(first, true);
+            controller.Clear();
+
+            controller.Enqueue(second, true);
+
+            Assert.Equal(new ITrack[] { second }, controller.TracksQueue);
+        }
+
+        [Fact]
+        public void APauseAllIsOverOnceTheDownloadsEndWithoutPausing()
+        {
+            var controller = new DownloadStateController();
+            controller.RegisterDownloadState(DownloadStateController.DownloadState.Idle, DownloadStateController.DownloadState.Dowloading);
+            controller.NotifyPauseAll();
+            Assert.True(controller.IsPausing);
+
+            controller.RegisterDownloadState(DownloadStateController.DownloadState.Dowloading, DownloadStateController.DownloadState.Idle);
+
+            Assert.False(controller.IsPausing);
+        }
     }
 }

@@ -67,6 +67,25 @@ namespace SolraVio.Tests
         }
 
         [Fact]
+        public void SearcherStoppedAtOnceRaisesCancelledAndSearchesAgain()
+        {
+            _ = WebServer.Shared;
+            var track = new NativeTrack { ArtistName = "Nova Lights", TrackName = "Paper Satellites", Duration = TimeSpan.FromSeconds(6) };
+            var searcher = new YoutubeContentSearcher(YoutubeContentSearchContext.CreateDefault(new ContextSearchSettings()));
+            var cancelled = new ManualResetEvent(false);
+            var completed = false;
+            searcher.Cancelled += (sender, e) => cancelled.Set();
+            searcher.Completed += (sender, searched, results) => completed = true;
+
+            searcher.Start(track);
+            searcher.Stop();
+
+            Assert.True(cancelled.WaitOne(Timeout));
+            Assert.False(completed);
+            Assert.IsAssignableFrom<IEnumerable<IContentInfo>>(Search(searcher, track));
+        }
+
+        [Fact]
         public void LastFmContentSearcherFindsTheVideoOfALastFmTrack()
         {
             var patterns = new List<string> { @"href=""(?>https:\/\/www\.youtube\.com)?\/watch\?v=(.*?)""", @"""videoRenderer"".+?videoId"":""(.+?)""" };
@@ -168,9 +187,40 @@ namespace SolraVio.Tests
             Directory.Delete(folder, true);
         }
 
+        [Fact]
+        public void FingerprintsAccumulatorKeepsWorkingAfterAnEntryJoinsAnEarlierGroup()
+        {
+            var accumulator = new FingerprintsAccumulator(new PairComparer("1-2", "0-3", "1-3", "2-3", "0-4"), 1.0f);
+            var entries = Enumerable.Range(0, 5).Select(i => new YoutubeVideoEntry { Url = "/watch?v=" + i }).ToArray();
+
+            Assert.Null(accumulator.CheckAndAccumulate(entries[0], 0));
+            Assert.Null(accumulator.CheckAndAccumulate(entries[1], 1));
+            Assert.Null(accumulator.CheckAndAccumulate(entries[2], 2));
+            Assert.Same(entries[1], accumulator.CheckAndAccumulate(entries[3], 3));
+            Assert.Null(accumulator.CheckAndAccumulate(entries[4], 4));
+        }
+
         #endregion
 
         #region Helpers
+
+        /// <summary>
+        /// Fingerprints are numbers; the listed pairs are similar.
+        /// </summary>
+        private class PairComparer : SolraVio.Downloader.YoutubeContentSearcher.Fingerprints.IFingerprintsComparer
+        {
+            private readonly HashSet<string> _similar;
+
+            public PairComparer(params string[] similar)
+            {
+                _similar = new HashSet<string>(similar);
+            }
+
+            public float Compare(object first, object second)
+            {
+                return _similar.Contains(first + "-" + second) || _similar.Contains(second + "-" + first) ? 0f : 2f;
+            }
+        }
 
         /// <summary>
         /// The content the program's YouTube searcher finds for a track.
