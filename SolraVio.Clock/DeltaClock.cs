@@ -174,8 +174,8 @@ namespace SolraVio.Clock
                 do
                 {
                     comparand = initializeCompletedHandler;
-                    var value2 = (EventHandler)Delegate.Combine(comparand, value);
-                    initializeCompletedHandler = Interlocked.CompareExchange(ref _initializeCompletedHandler, value2, comparand);
+                    var newHandler = (EventHandler)Delegate.Combine(comparand, value);
+                    initializeCompletedHandler = Interlocked.CompareExchange(ref _initializeCompletedHandler, newHandler, comparand);
                 } while (initializeCompletedHandler != comparand);
             }
             remove
@@ -185,8 +185,8 @@ namespace SolraVio.Clock
                 do
                 {
                     comparand = initializeCompletedHandler;
-                    var value2 = (EventHandler)Delegate.Remove(comparand, value);
-                    initializeCompletedHandler = Interlocked.CompareExchange(ref _initializeCompletedHandler, value2, comparand);
+                    var newHandler = (EventHandler)Delegate.Remove(comparand, value);
+                    initializeCompletedHandler = Interlocked.CompareExchange(ref _initializeCompletedHandler, newHandler, comparand);
                 } while (initializeCompletedHandler != comparand);
             }
         }
@@ -200,8 +200,8 @@ namespace SolraVio.Clock
                 do
                 {
                     comparand = initializeErrorHandler;
-                    var value2 = (EventHandler<DeltaClockErrorEventArgs>)Delegate.Combine(comparand, value);
-                    initializeErrorHandler = Interlocked.CompareExchange(ref _initializeErrorHandler, value2, comparand);
+                    var newHandler = (EventHandler<DeltaClockErrorEventArgs>)Delegate.Combine(comparand, value);
+                    initializeErrorHandler = Interlocked.CompareExchange(ref _initializeErrorHandler, newHandler, comparand);
                 } while (initializeErrorHandler != comparand);
             }
             remove
@@ -211,8 +211,8 @@ namespace SolraVio.Clock
                 do
                 {
                     comparand = initializeErrorHandler;
-                    var value2 = (EventHandler<DeltaClockErrorEventArgs>)Delegate.Remove(comparand, value);
-                    initializeErrorHandler = Interlocked.CompareExchange(ref _initializeErrorHandler, value2, comparand);
+                    var newHandler = (EventHandler<DeltaClockErrorEventArgs>)Delegate.Remove(comparand, value);
+                    initializeErrorHandler = Interlocked.CompareExchange(ref _initializeErrorHandler, newHandler, comparand);
                 } while (initializeErrorHandler != comparand);
             }
         }
