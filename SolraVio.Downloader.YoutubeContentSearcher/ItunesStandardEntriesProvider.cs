@@ -141,17 +141,7 @@ namespace SolraVio.Downloader.YoutubeContentSearcher
 			{
 				var jsonObject = inputArray.Get(i) as JSONObject;
 
-				string previewUrl;
-				try
-				{
-					previewUrl = jsonObject.GetString("previewUrl");
-				}
-				catch (Exception)
-				{
-					previewUrl = null;
-				}
-
-				if (string.IsNullOrEmpty(previewUrl))
+				if (string.IsNullOrEmpty(jsonObject.GetStringDefault("previewUrl")))
 				{
 					continue;
 				}

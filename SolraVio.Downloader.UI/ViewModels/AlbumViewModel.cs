@@ -636,11 +636,8 @@ namespace SolraVio.Downloader.UI.ViewModels
                     // A reset rebuilds the list from the album's current tracks.
                     foreach (TrackViewModel oldViewModel in Tracks.ToList())
                     {
-                        oldViewModel.Track.PropertyChanged -= OnTrackPropertyChanged;
-                        oldViewModel.TrackDownloadViewModel.PropertyChanged -= OnTrackDownloadViewModelPropertyChanged;
+                        RemoveTrack(oldViewModel.Track);
                     }
-                    RelevantTracksCount = 0;
-                    Tracks.SyncClear(UiThreadDispatcher);
                     FillTracks();
                     break;
             }

@@ -30,11 +30,7 @@ namespace SolraVio.Clock.MFToolkit.Net.Ntp
             {
                 // Only the first resolved IPv4 address is used, as the socket is IPv4 only.
                 var addressList = Dns.GetHostEntry(ntpServer).AddressList;
-                if (addressList == null || addressList.Length == 0)
-                {
-                    throw new NtpClientException(NtpClientCode.CouldNotResolveIp);
-                }
-                var address = Array.Find(addressList, a => a.AddressFamily == AddressFamily.InterNetwork);
+                var address = addressList == null ? null : Array.Find(addressList, a => a.AddressFamily == AddressFamily.InterNetwork);
                 if (address == null)
                 {
                     throw new NtpClientException(NtpClientCode.CouldNotResolveIp);
