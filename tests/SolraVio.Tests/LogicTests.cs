@@ -176,10 +176,8 @@ namespace SolraVio.Tests
             Assert.Equal("Daybreak Static", result.Results[3].AlbumName);
             Assert.Equal(2014, result.Results[3].AlbumYear);
 
-            done.Reset();
             var second = searcher.Initialize("Marta Velle");
-            searcher.Start();
-            Assert.True(done.WaitOne(Timeout));
+            RunSearcher(searcher);
             Assert.Equal("Late Tram", Assert.Single(second.Results).TrackName);
         }
 
