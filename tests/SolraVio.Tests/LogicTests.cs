@@ -208,9 +208,11 @@ namespace SolraVio.Tests
             Assert.Equal(new[] { "Paper Satellites", "Glass Harbor", "Neon Rain", "Static Bloom" }, textResult.Results.Select(t => t.TrackName));
             Assert.Equal(new int?[] { 2011, 2011, 2011, 2014 }, textResult.Results.Select(t => t.AlbumYear));
 
-            byText.Stop();
-            var ampersandResult = byText.Initialize("Nova Lights & Neon Rain");
-            RunSearcher(byText);
+            // A searcher of its own: the first one's worker may still be clearing its query.
+            var afterStop = new DeezerInfoSearcher();
+            afterStop.Stop();
+            var ampersandResult = afterStop.Initialize("Nova Lights & Neon Rain");
+            RunSearcher(afterStop);
             Assert.Equal("Neon Rain", Assert.Single(ampersandResult.Results).TrackName);
 
             var byAlbum = new DeezerInfoSearcher();
