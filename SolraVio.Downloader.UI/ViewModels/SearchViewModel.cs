@@ -522,11 +522,12 @@ namespace SolraVio.Downloader.UI.ViewModels
                 _generalSearchRequest.Cancelled += OnGeneralSearchRequestCancelled;
                 _generalSearchRequest.Dequeued += OnGeneralSearchRequestDequeued;
                 _generalSearchRequest.ErrorOccurred += OnGeneralSearchRequestErrorOccurred;
-                SearchContext.InfoSearchController.Enqueue(_generalSearchRequest, false);
 
-                // Set only once a request has actually been enqueued. It stays true until
-                // FinalizeGeneralSearchRequest or the controller error handler clears it.
+                // Set only when a request is enqueued, and before it is, so a request that ends at
+                // once still clears it. It stays true until FinalizeGeneralSearchRequest or the
+                // controller error handler clears it.
                 IsSearching = true;
+                SearchContext.InfoSearchController.Enqueue(_generalSearchRequest, false);
 
 
                 if (appendToHistory)
