@@ -224,7 +224,8 @@ namespace SolraVio.Tests
                 Assert.Equal(file, recorded.Path);
                 Assert.Contains(track, session.History.Items);
                 Assert.True(working && progress > 0);
-                Assert.False(downloads.IsWorking);
+                // The download's flags are cleared just after IsFinished is set.
+                Until(() => !downloads.IsWorking);
                 // The tags are written on a task of their own once the download has finished:
                 // the file is opened when it has grown by them.
                 Until(() => new FileInfo(file).Length > recorded.Size);
@@ -392,7 +393,8 @@ namespace SolraVio.Tests
                 PauseWhileConverting(session, album.PauseCommand, () => album.Tracks.Select(t => t.TrackDownloadViewModel));
 
                 album.DownloadCommand.Execute(null);
-                Until(() => album.IsPaused);
+                // The album takes commands again just after it shows itself paused.
+                Until(() => album.IsPaused && album.CanAcceptCommands);
                 Assert.True(album.Tracks.All(t => t.TrackDownloadViewModel.IsPaused));
                 album.ResumeCommand.Execute(null);
 
@@ -428,7 +430,8 @@ namespace SolraVio.Tests
                 var album = session.Album("The Granite Owls", "Stone Choir", 2008, "Quarry Song", 6);
                 PauseWhileConverting(session, album.PauseCommand, () => album.Tracks.Select(t => t.TrackDownloadViewModel));
                 album.DownloadCommand.Execute(null);
-                Until(() => album.IsPaused);
+                // The album takes commands again just after it shows itself paused.
+                Until(() => album.IsPaused && album.CanAcceptCommands);
 
                 album.CancelCommand.Execute(null);
 
