@@ -386,6 +386,7 @@ namespace SolraVio.Tests
             var another = Guid.NewGuid();
             Assert.Equal(ActionMergeResult.NoConfilcts, merger.Merge(new DeleteAction(storage, another, early), new RenamePlaylistAction(playlist, "b", late)));
             Assert.Equal(ActionMergeResult.NoConfilcts, merger.Merge(new RenamePlaylistAction(another, "a", late), new DeleteAction(storage, playlist, early)));
+            Assert.Equal(ActionMergeResult.NoConfilcts, merger.Merge(new AddAction(storage, playlist, early), new DeleteAction(playlist, track, late)));
             Assert.Equal(ActionMergeResult.NoConfilcts, merger.Merge(new DeleteAction(storage, playlist, late), new DeleteAction(storage, playlist, early)));
 
             // The log applies the decision: the newer delete replaces the add.

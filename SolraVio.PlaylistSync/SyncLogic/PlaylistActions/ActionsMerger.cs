@@ -117,9 +117,8 @@ namespace SolraVio.PlaylistSync.SyncLogic.PlaylistActions
                     }
                     return ActionMergeResult.NeedRemoveBase;
                 }
-                // The target works inside the deleted container, or the deleted element is the
-                // container of the target.
-                if (targetListAction.ContainerId == deleteListAction.ElementId || targetListAction.ElementId == deleteListAction.ContainerId)
+                // The target works inside the deleted container.
+                if (targetListAction.ContainerId == deleteListAction.ElementId)
                 {
                     if (targetListAction.TimeStamp < deleteListAction.TimeStamp)
                     {
