@@ -54,6 +54,7 @@ namespace SolraVio.Downloader.Logic.Search
                     return;
                 }
                 _isEnabled = value;
+                StartNextTasks();
             }
         }
 
@@ -172,7 +173,7 @@ namespace SolraVio.Downloader.Logic.Search
 
         private void StartNextTasks()
         {
-            // While disabled, queued tracks wait; changing IsEnabled does not start them itself.
+            // While disabled, queued tracks wait until IsEnabled is set again.
             if (!IsEnabled)
             {
                 return;

@@ -195,7 +195,7 @@ namespace SolraVio.Tests
                 new SearcherStandIn(null, new RankedContent("youtube.com", 0.4), new RankedContent("youtube.com", 0.9)),
                 new SearcherStandIn(new InvalidOperationException("page changed")),
                 new SearcherStandIn(null, new RankedContent("vk.com", 0.7))
-            })), 1) { IsEnabled = true };
+            })), 1);
             IEnumerable<IContentInfo> loaded = null;
             using (var done = new ManualResetEventSlim())
             {
@@ -205,6 +205,7 @@ namespace SolraVio.Tests
                     done.Set();
                 };
                 controller.Enqueue(track);
+                controller.IsEnabled = true;
 
                 Assert.True(done.Wait(5000));
             }
