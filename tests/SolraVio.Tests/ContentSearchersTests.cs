@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using SolraVio.Downloader.ContentSearch;
 using SolraVio.Downloader.PluginCommons;
 using WebServices;
@@ -73,6 +74,10 @@ namespace SolraVio.Tests
 
             var glass = Assert.IsType<ContentInfo>(Assert.Single(Assert.IsType<List<IContentInfo>>(Search(searcher, new SearchedTrack("Nova Lights", "Glass Harbor", 7)))));
             Assert.Equal("http://cdndl.zaycev.net/audio/NvLglassHrb.mp3", glass.Url);
+
+            searcher.Start(paper);
+            Assert.Throws<InvalidOperationException>(() => searcher.Start(paper));
+            Assert.True(SpinWait.SpinUntil(() => !searcher.IsSearching, 20000));
         }
 
         [Fact]

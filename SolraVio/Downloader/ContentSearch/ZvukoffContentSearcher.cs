@@ -39,8 +39,9 @@ namespace SolraVio.Downloader.ContentSearch
                     throw new InvalidOperationException("Cannot start new search because previous one hasn't completed yet");
                 }
 
-                // The search runs on a thread-pool task, and the busy flag is set inside that
-                // task, so this check only sees searches that have already begun running.
+                // The busy flag is set here, before the thread-pool task runs, so this check also
+                // sees a search that has not begun running yet.
+                _isSearching = true;
                 contentInfos = new List<IContentInfo>();
                 Task.Factory.StartNew(StartInternal, track);
             }
