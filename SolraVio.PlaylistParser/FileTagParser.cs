@@ -130,27 +130,27 @@ namespace SolraVio.PlaylistParser
         private static string TagsRead(int handle, string fmt)
         {
             IntPtr tagPtr;
-            // Calls into tags.dll are serialized, so two threads never call TAGS_Read at the same
-            // time.
+            // Calls into tags.dll are serialized, and its result buffer is copied before the lock
+            // is released, so another thread's TAGS_Read cannot overwrite it while it is read.
             lock (_lockTagsRead)
             {
                 tagPtr = TAGS_Read((uint)handle, fmt);
+
+                int length = 0;
+                // The native result is a NUL-terminated UTF-8 byte string, so its length is found
+                // byte by byte before decoding.
+                while (Marshal.ReadByte(tagPtr, length) != 0)
+                {
+                    length++;
+                }
+
+                if (length == 0)
+                    return string.Empty;
+
+                byte[] bytes = new byte[length];
+                Marshal.Copy(tagPtr, bytes, 0, length);
+                return Encoding.UTF8.GetString(bytes);
             }
-
-            int length = 0;
-            // The native result is a NUL-terminated UTF-8 byte string, so its length is found byte
-            // by byte before decoding.
-            while (Marshal.ReadByte(tagPtr, length) != 0)
-            {
-                length++;
-            }
-
-            if (length == 0)
-                return string.Empty;
-
-            byte[] bytes = new byte[length];
-            Marshal.Copy(tagPtr, bytes, 0, length);
-            return Encoding.UTF8.GetString(bytes);
         }
 	}
 }
