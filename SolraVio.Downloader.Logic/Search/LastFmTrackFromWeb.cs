@@ -23,6 +23,10 @@ namespace SolraVio.Downloader.Logic.Search
 
         public LastFmTrackFromWeb(string url, IVideoIdExtractor parser, JSONObject jsonTrack)
         {
+            // The artist is either a nested object with a "name" field or a plain string field.
+            var artist = jsonTrack.GetJSONObjectDefault("artist");
+            _artistName = artist != null ? artist.GetString("name") : jsonTrack.GetString("artist");
+            _trackName = jsonTrack.GetString("name");
             _url = url;
 
             _videoIdGetter = new Lazy<Maybe<string>>(() => new Maybe<string>(parser.ExtractVideoId(jsonTrack)));

@@ -241,6 +241,10 @@ namespace SolraVio.Tests
             var unknown = new LastFmTrackFromWeb("https://www.last.fm/music/Nobody/_/Nothing", extractor, "Nobody", "Nothing");
             Assert.Null(unknown.ExtractVideoId().CaseOf(id => id, () => null));
             Assert.Equal("", unknown.VideoId);
+
+            var fromJson = new LastFmTrackFromWeb("https://www.last.fm/music/Nova+Lights/_/Glass+Harbor", extractor,
+                new SharpJSON.JSONObject("{\"name\":\"Glass Harbor\",\"artist\":{\"name\":\"Nova Lights\"}}"));
+            Assert.Equal(new[] { "Nova Lights", "Glass Harbor" }, new[] { fromJson.ArtistName, fromJson.TrackName });
         }
 
         #endregion
