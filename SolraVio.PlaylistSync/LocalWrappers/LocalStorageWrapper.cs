@@ -116,10 +116,14 @@ namespace SolraVio.PlaylistSync.LocalWrappers
         }
 
 		/// <summary>
-		/// Unlike Remove(IRemotePlaylist), this overload does not protect the last playlist.
+		/// Like Remove(IRemotePlaylist), this overload protects the last playlist.
 		/// </summary>
 		public void Remove(Guid id)
 		{
+			if (1 == _playlistStorage.Playlists.Count)
+			{
+				throw new Exception("Try to delete last playlist");
+			}
 			// GetItem('s like operation) 
 			Playlist playlist = _playlistStorage.Playlists.ToList().Find(x => x.Id == id);
 			if (null != playlist)

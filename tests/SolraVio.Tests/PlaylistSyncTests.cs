@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using SolraVio.Clock;
 using SolraVio.Playback.Playlists;
 using SolraVio.PlaylistSync.AccountManagement;
+using SolraVio.PlaylistSync.LocalWrappers;
 using SolraVio.PlaylistSync.PlaylistsSyncService;
 using SolraVio.PlaylistSync.RemotePlaylists;
 using SolraVio.PlaylistSync.ServiceClient;
@@ -303,6 +304,16 @@ namespace SolraVio.Tests
                 playlist.Remove(playlist.GetItems().First(x => x.Name == "a"));
                 Assert.Equal(new[] { "b" }, playlist.GetItems().Select(x => x.Name));
             });
+        }
+
+        [Fact]
+        public void TheLocalStorageKeepsItsLastPlaylist()
+        {
+            var local = new PlaylistStorage();
+            var only = AddLocal(local, "L1", "a");
+
+            Assert.Throws<Exception>(() => new LocalStorageWrapper(local).Remove(only.Id));
+            Assert.Same(only, Assert.Single(local.Playlists));
         }
 
         [Fact]
