@@ -116,19 +116,15 @@ namespace SolraVio.PlaylistSync.LocalWrappers
         }
 
 		/// <summary>
-		/// Like Remove(IRemotePlaylist), this overload protects the last playlist.
+		/// Removes through Remove(IRemotePlaylist), so the last playlist is protected here too.
 		/// </summary>
 		public void Remove(Guid id)
 		{
-			if (1 == _playlistStorage.Playlists.Count)
-			{
-				throw new Exception("Try to delete last playlist");
-			}
 			// GetItem('s like operation) 
 			Playlist playlist = _playlistStorage.Playlists.ToList().Find(x => x.Id == id);
 			if (null != playlist)
 			{
-				_playlistStorage.Playlists.Remove(playlist);
+				this.Remove(new LocalPlaylistWrapper(playlist));
 			}
 			else
 			{
