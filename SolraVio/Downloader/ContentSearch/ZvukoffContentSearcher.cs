@@ -104,11 +104,6 @@ namespace SolraVio.Downloader.ContentSearch
 
             try
             {
-                lock (_thisLock)
-                {
-                    _isSearching = true;
-                }
-
                 string trackUrl = ObtainTrackUrl(track);
                 FillContentInfo(trackUrl, track);
 
